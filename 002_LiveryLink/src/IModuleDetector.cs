@@ -1,0 +1,9 @@
+namespace LiveryLink
+{
+    using LiveryLink.Core;
+
+    public interface IModuleDetector
+    {
+        ModuleCollection GetInstalledModules();
+    }
+}

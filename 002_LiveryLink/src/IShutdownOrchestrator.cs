@@ -1,0 +1,11 @@
+namespace LiveryLink
+{
+    public interface IShutdownOrchestrator
+    {
+        bool IsShuttingDown { get; }
+
+        void Shutdown();
+
+        void Kill();
+    }
+}

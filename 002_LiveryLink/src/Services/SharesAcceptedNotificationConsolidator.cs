@@ -1,0 +1,51 @@
+using LiveryLink.Core;
+using LiveryLink.Core.Event;
+
+namespace LiveryLink.Services;
+
+/// <summary>
+/// Groups acceptances that arrive close together into one toast. Each new acceptance restarts a
+/// 5-second quiet period.
+/// </summary>
+public class SharesAcceptedNotificationConsolidator
+{
+    private readonly NotificationService _notificationService;
+
+    private Timer? timer;
+    private List<string> recipientsBuffer = [];
+
+    public SharesAcceptedNotificationConsolidator(NotificationService notificationService)
+    {
+        _notificationService = notificationService;
+
+        Notify.OnSharesAccepted += Notify_OnSharesAccepted;
+    }
+
+    private void Notify_OnSharesAccepted(object? sender, string recipient)
+    {
+        // The setting is checked again when the timer fires, because it may be turned off while
+        // recipients are waiting.
+        if (!Settings.Instance.NotifyOnLiveryAccepted)
+            return;
+
+        recipientsBuffer.Add(recipient);
+
+        // Disposing the old timer before creating a new one means only the last acceptance
+        // schedules the notice.
+        timer?.Dispose();
+        timer = new Timer(ShowNotification, null, (int)TimeSpan.FromSeconds(5).TotalMilliseconds, Timeout.Infinite);
+    }
+
+    /// <summary>
+    /// This runs on a thread-pool thread. The buffer is a plain List with no lock, shared with the
+    /// event handler.
+    /// </summary>
+    private void ShowNotification(object? state)
+    {
+        if (Settings.Instance.NotifyOnLiveryAccepted)
+            _notificationService.NotifyLiveryShareAccepted(recipientsBuffer);
+
+        recipientsBuffer.Clear();
+        timer?.Dispose();
+    }
+}

@@ -1,0 +1,99 @@
+using System.IO.Pipes;
+using System.Text;
+using System.Text.Json;
+using LiveryLink.Dcs;
+using LiveryLink.Dcs.Messages;
+using Serilog;
+using Sentry;
+
+namespace LiveryLink.Core;
+
+public class DcsListener
+{
+    private readonly string _pipeName;
+    private NamedPipeServerStream pipeServer;
+    private readonly CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
+
+    public DcsListener(string pipeName)
+    {
+        _pipeName = pipeName;
+        // Inbound only; at most 2 server instances may exist under this name at once.
+        pipeServer = new NamedPipeServerStream(_pipeName, PipeDirection.In, 2);
+    }
+
+    public async Task StartListeningAsync()
+    {
+        while (!cancellationTokenSource.Token.IsCancellationRequested)
+        {
+            try
+            {
+                // A stream cannot wait for a new connection after a client leaves, so a fresh
+                // server is created.
+                if (!pipeServer.IsConnected)
+                {
+                    await pipeServer.DisposeAsync();
+                    pipeServer = new NamedPipeServerStream(_pipeName, PipeDirection.In, 2);
+                }
+
+                await pipeServer.WaitForConnectionAsync(cancellationTokenSource.Token);
+
+                using var connectionCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
+                using var reader = new StreamReader(pipeServer, Encoding.UTF8);
+                string? message;
+                // Messages are newline-delimited JSON; a null read means the client closed the
+                // pipe.
+                while ((message = await reader.ReadLineAsync(connectionCancellationTokenSource.Token)) != null)
+                {
+                    Log.Verbose(message);
+                    ProcessMessage(message);
+                }
+            }
+            catch (Exception)
+            { 
+                await pipeServer.DisposeAsync();
+                pipeServer = new NamedPipeServerStream(_pipeName, PipeDirection.In, 2);
+            }
+        }
+    }
+
+    private void ProcessMessage(string message)
+    {
+        var jsonDocument = JsonDocument.Parse(message);
+        // Messages without messageType are ignored.
+        if (!jsonDocument.RootElement.TryGetProperty("messageType", out var messageTypeProperty)) return;
+ 
+        MessageType messageType = MessageType.Unknown;
+        // Matched case-insensitively; an unparseable type stays Unknown and falls through the
+        // switch.
+        if (!Enum.TryParse(messageTypeProperty.GetString(), true, out messageType))
+        {
+            Log.Error("Failed to determine message type from DCS");
+        }
+
+        switch (messageType)
+        {
+            case MessageType.Connect:
+                // With sharing off, connect requests are ignored but disconnects still pass.
+                if (!Settings.Instance.ShareLiveries) break;
+                var connectToServerMessage = JsonSerializer.Deserialize<ConnectToServerMessage>(message, JsonConfig.Default);
+                if (connectToServerMessage == null)
+                {
+                    Log.Error("Failed to deserialize DCS command {MessageType}", MessageType.Unknown);
+                }
+
+                // Raised even when deserialization returned null.
+                Event.Dcs.Connect(connectToServerMessage);
+                break;
+            case MessageType.Disconnect:
+                Event.Dcs.Disconnect();
+                break;
+        }
+    }
+
+    public void StopListening()
+    {
+        // Disposing the pipe unblocks any pending wait or read.
+        cancellationTokenSource.Cancel();
+        pipeServer.Dispose();
+    }
+}

@@ -1,0 +1,10 @@
+namespace LiveryLink.Core;
+
+/// <summary>
+/// Flags that decide what happens when the simulator exits.
+/// </summary>
+public interface IDcsExitHandler
+{
+	bool InstallMod { get; set; }
+	bool WasAutoLaunched { get; set; }
+}

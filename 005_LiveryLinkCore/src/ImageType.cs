@@ -1,0 +1,10 @@
+namespace LiveryLink.Core;
+
+/// <summary>
+/// Selects which livery image size to use.
+/// </summary>
+public enum ImageType
+{
+	Thumb,
+	Cover
+}

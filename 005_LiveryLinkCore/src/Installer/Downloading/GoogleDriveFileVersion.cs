@@ -1,0 +1,9 @@
+namespace LiveryLink.Core.Installer.Downloading;
+
+/// <summary>
+/// Holds a version string for a file.
+/// </summary>
+internal class GoogleDriveFileVersion
+{
+    public string Version { get; set; }
+}

@@ -1,0 +1,11 @@
+namespace LiveryLink.Core;
+
+/// <summary>
+/// Selects how installed livery names are tagged. None leaves them untagged.
+/// </summary>
+public enum TagLiveries
+{
+	Simple,
+	ByCoalition,
+	None
+}
