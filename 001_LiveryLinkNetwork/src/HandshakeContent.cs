@@ -19,6 +19,7 @@ public class HandshakeContent
     public string? ServerName { get; set; }
     public string? PlayerName { get; set; }
     public string? TraceHeader { get; set; }
+    public LiveryShare[] Liveries { get; set; } = Array.Empty<LiveryShare>();
 
     /// <summary>
     /// Server reply on success carries the server name, the server's version and a trace header.

@@ -13,7 +13,7 @@ using LiveryLink.Common.Extensions;
 using LiveryLink.Common.UI;
 using LiveryLink.Core;
 using LiveryLink.Core.DcsMod;
-using LiveryLink.Core.Event;
+using static LiveryLink.Core.Event;
 using LiveryLink.Core.Installer;
 using LiveryLink.Services;
 using Serilog;

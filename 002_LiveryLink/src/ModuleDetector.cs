@@ -1,7 +1,7 @@
 using System.IO;
 using System.Text.RegularExpressions;
 using LiveryLink.Core;
-using LiveryLink.Core.Event;
+using static LiveryLink.Core.Event;
 
 namespace LiveryLink;
 

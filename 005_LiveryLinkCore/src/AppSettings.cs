@@ -22,7 +22,7 @@ public class AppSettings : IVersionedSettings
     public bool AutoUpdate { get; set; } = true;
     public bool InstalledLiveriesToTop { get; set; } = true;
     public bool NotifyOnUpdate { get; set; } = true;
-    public Core.MultiModuleStrategy MultiModuleStrategy { get; set; } = Core.MultiModuleStrategy.Disabled;
+    public Core.MultiModuleStrategy MultiModuleStrategy { get; set; } = Core.MultiModuleStrategy.Specified;
     public bool DisplayNotificationThumbnail { get; set; } = true;
     public string? Theme { get; set; } = "Light";
     public bool ShowReceivedLiveries { get; set; } = true;

@@ -65,7 +65,7 @@ public class DcsClient
             return;
         }
 
-        var processHandle = OpenProcess(ProcessAccessFlags.QueryLimitedInformation, false, _process.Id);
+        var processHandle = OpenProcess(ProcessAccessFlags.PROCESS_QUERY_LIMITED_INFORMATION, false, _process.Id);
 
         GetExitCodeProcess(processHandle, out var exitCode);
         // 259 is STILL_ACTIVE, meaning the process has not exited yet.

@@ -9,6 +9,16 @@ public static class Default
     {
         public static string LiveriesDownload => Path.Combine(Path.GetTempPath(), "LiveryLink\\Liveries");
         public static string UpdatesDownload => Path.Combine(Path.GetTempPath(), "LiveryLink\\Updates");
+        public static string Dependencies => Path.Combine(AppContext.BaseDirectory, "Dependencies");
+    }
+
+    public static class File
+    {
+        public const string Motd = "motd.txt";
+        /// <summary>
+        /// The name that release archives start with.
+        /// </summary>
+        public const string InstallerPrefix = "LiveryLink";
     }
 
     private static IEnumerable<ModuleDefinition>? _moduleDefinitions;

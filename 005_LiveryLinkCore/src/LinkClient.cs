@@ -11,7 +11,7 @@ using Serilog;
 
 namespace LiveryLink.Core;
 
-public sealed class LinkClient : TcpClient, ILinkClient
+public sealed class LinkClient : NetCoreServer.TcpClient, ILinkClient
 {
     public Version MinServerVersion => new Version(0, 28, 0);
 

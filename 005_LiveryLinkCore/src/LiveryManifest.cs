@@ -154,8 +154,8 @@ public record LiveryManifest
             // are not matched fall back to the base record.
             LiveryManifest? manifest = detectedSource switch
             {
-                LiverySource.Dcs => JsonSerializer.Deserialize<EagleDynamicsLiveryManifest>(json, JsonConfig.HumanReadable),
-                LiverySource.RuLivery => GoogleDriveLiveryManifest.ParseJson(json),
+                LiverySource.UserFiles => JsonSerializer.Deserialize<EagleDynamicsLiveryManifest>(json, JsonConfig.HumanReadable),
+                LiverySource.GoogleDrive => GoogleDriveLiveryManifest.ParseJson(json),
                 _ => JsonSerializer.Deserialize<LiveryManifest>(json, JsonConfig.HumanReadable),
             };
 
@@ -176,7 +176,7 @@ public record LiveryManifest
         catch (JsonException ex)
         {
             SentrySdk.CaptureException(ex, s => { s.SetExtra("json", json); s.SetExtra("filename", filename); });
-            detectedSource = LiverySource.Others;
+            detectedSource = LiverySource.Other;
             return null;
         }
     }
@@ -192,11 +192,11 @@ public record LiveryManifest
             return value;
         }
 
-        if (root.TryGetProperty(nameof(EagleDynamicsLiveryManifest.Id), out _)) return LiverySource.Dcs;
-        if (root.TryGetProperty(nameof(GoogleDriveLiveryManifest.FileId), out _)) return LiverySource.RuLivery;
+        if (root.TryGetProperty(nameof(EagleDynamicsLiveryManifest.Id), out _)) return LiverySource.UserFiles;
+        if (root.TryGetProperty(nameof(GoogleDriveLiveryManifest.FileId), out _)) return LiverySource.GoogleDrive;
         // An Author property that is present but empty marks the Swapper source; an Author that is
         // missing does not.
-        if (root.TryGetProperty(nameof(Author), out var authorProperty) && string.IsNullOrEmpty(authorProperty.GetString())) return LiverySource.Swapper;
+        if (root.TryGetProperty(nameof(Author), out var authorProperty) && string.IsNullOrEmpty(authorProperty.GetString())) return LiverySource.Other;
         return LiverySource.Unknown;
     }
 

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows.Data;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using LiveryLink.Browser.Updater;
 using LiveryLink.Common.Hashing;
 using LiveryLink.Core;
 using LiveryLink.Core.Installer.Extraction;
@@ -94,7 +93,7 @@ namespace LiveryLink.Browser
         {
             // Google Drive and Eagle Dynamics liveries are expected to carry an id. Only a warning
             // is logged, and the livery is still added.
-            if (manifest.Source is LiverySource.GoogleDrive or LiverySource.EagleDynamics
+            if (manifest.Source is LiverySource.GoogleDrive or LiverySource.UserFiles
                 && string.IsNullOrWhiteSpace(manifest.IdString))
             {
                 _logger.WithManifest(manifest).Warning("Missing IdString in {Method}", nameof(AddOrUpdateLivery));
@@ -157,9 +156,9 @@ namespace LiveryLink.Browser
         {
             return share.Source switch
             {
-                LiverySource.EagleDynamics => GetEagleDynamicsShare(share),
+                LiverySource.UserFiles => GetEagleDynamicsShare(share),
                 LiverySource.GoogleDrive => GetGoogleDriveShare(share),
-                LiverySource.ThirdParty => GetThirdPartyShare(share),
+                LiverySource.Other => GetThirdPartyShare(share),
                 _ => null
             };
         }
@@ -310,7 +309,7 @@ namespace LiveryLink.Browser
                     // while Google Drive entries keep it.
                     if (manifest.AppVersion <= manifestSourceAppVersion && string.IsNullOrEmpty(manifest.Version))
                     {
-                        if (manifest.Source == LiverySource.EagleDynamics && !string.IsNullOrEmpty(manifest.DownloadUrl))
+                        if (manifest.Source == LiverySource.UserFiles && !string.IsNullOrEmpty(manifest.DownloadUrl))
                         {
                             manifest.Version = _stringHasher.Hash(manifest.DownloadUrl);
                             manifest.DownloadUrl = null;
@@ -387,7 +386,7 @@ namespace LiveryLink.Browser
                             _modules.Add(module);
                         }
 
-                        if (manifest.Source is LiverySource.GoogleDrive or LiverySource.EagleDynamics
+                        if (manifest.Source is LiverySource.GoogleDrive or LiverySource.UserFiles
                             && string.IsNullOrWhiteSpace(manifest.IdString))
                         {
                             _logger.WithManifest(manifest).Warning("Missing IdString in {Method}", nameof(LoadLiveries));

@@ -63,8 +63,8 @@ namespace LiveryLink.Browser
         /// </summary>
         public DateOnly? DateInstalled => Manifest.DateInstalled;
 
-        public bool CanShare => Manifest.Source == LiverySource.MyLiveries
-            || Manifest.Source == LiverySource.Shared;
+        public bool CanShare => Manifest.Source == LiverySource.UserFiles
+            || Manifest.Source == LiverySource.GoogleDrive;
 
         /// <summary>
         /// Gets the livery's manifest
@@ -183,7 +183,7 @@ namespace LiveryLink.Browser
 
             // The image is resized to 512 before it is saved.
             byte[] bytes = (await File.ReadAllBytesAsync(file)).ResizeImage(512);
-            Manifest.Thumbnail = new LiveryImage(ImageType.Thumbnail, bytes, Path.GetExtension(file));
+            Manifest.Thumbnail = new LiveryImage(ImageType.Thumb, bytes, Path.GetExtension(file));
             await Manifest.Thumbnail.Save(Manifest.Path, true);
             // Reloads from disk so that HasThumbnail and the image reflect the saved file.
             this.RefreshThumbnail();
@@ -196,7 +196,7 @@ namespace LiveryLink.Browser
             {
                 // Passing true keeps the link on the clipboard after the application exits.
                 Clipboard.SetDataObject(Manifest.Url, true);
-                Event.Notify.ShareLinkCopied(this.Thumbnail.ToLiveryImage(ImageType.Thumbnail));
+                Event.Notify.ShareLinkCopied(this.Thumbnail.ToLiveryImage(ImageType.Thumb));
                 return;
             }
 

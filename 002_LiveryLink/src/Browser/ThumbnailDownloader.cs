@@ -12,7 +12,7 @@ namespace LiveryLink.Browser
         public ThumbnailDownloader(LiveryScraperProvider liveryScraperProvider)
         {
             // The cast fails if the provider returns a different scraper type for this host.
-            _scraper = (EagleDynamicsLiveryScraper)liveryScraperProvider.Create("digitalcombatsimulator.com", notifier: null);
+            _scraper = (EagleDynamicsLiveryScraper)liveryScraperProvider.Create("digitalcombatsimulator.com", progress: null);
         }
 
         public async Task GetThumbnail(LiveryManifest manifest)
@@ -28,7 +28,7 @@ namespace LiveryLink.Browser
             }
 
             // Downloaded covers are resized to 512, the same as custom thumbnails.
-            manifest.Thumbnail = new LiveryImage(ImageType.Thumbnail, thumbnail.Bytes.ResizeImage(512), thumbnail.FileType);
+            manifest.Thumbnail = new LiveryImage(ImageType.Thumb, thumbnail.Bytes.ResizeImage(512), thumbnail.FileType);
         }
     }
 }

@@ -264,8 +264,8 @@ namespace LiveryLink.Extensions
                 .MinimumLevel.Verbose()
                 .MinimumLevel.Override("Microsoft.Extensions.Http.DefaultHttpClientFactory", LogEventLevel.Warning)
                 .WriteTo.Conditional(l => Settings.IsConfigured && Settings.Instance.LogToFile, c => c.Logger(fileLogger))
-                .WriteTo.Conditional(l => Settings.IsConfigured && Settings.Instance.DeveloperDiagnostics != SendTelemetry.Disabled, c => c.Logger(honeycombLogger))
-                .WriteTo.Conditional(l => Settings.IsConfigured && Settings.Instance.DeveloperDiagnostics != SendTelemetry.Disabled, c => c.Logger(sentryLogger))
+                .WriteTo.Conditional(l => Settings.IsConfigured && Settings.Instance.DeveloperDiagnostics != SendTelemetry.None, c => c.Logger(honeycombLogger))
+                .WriteTo.Conditional(l => Settings.IsConfigured && Settings.Instance.DeveloperDiagnostics != SendTelemetry.None, c => c.Logger(sentryLogger))
                 .Destructure.With<LiveryManifestDestructuringPolicy>()
                 .Destructure.With<DcsLmLiveryManifestDestructuringPolicy>()
                 .CreateLogger();

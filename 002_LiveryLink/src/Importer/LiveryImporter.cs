@@ -3,7 +3,7 @@ using LiveryLink.Common;
 using LiveryLink.Common.Config;
 using LiveryLink.Common.Hashing;
 using LiveryLink.Core;
-using LiveryLink.Core.Event;
+using static LiveryLink.Core.Event;
 using LiveryLink.Core.Logging;
 using LiveryLink.Importer.DcsLm;
 using LiveryLink.Logging;
@@ -77,14 +77,14 @@ public class LiveryImporter(
                             .WithDcsLmManifest(parsed)
                             .Debug("Imported {LiveryName} ({LiverySource}) from DCSLM", manifest.Name, manifest.Source);
                         count++;
-                        await manifest.Save(appVersion, allowOverwrite: true, hasPersonalCoverImage: true);
+                        await manifest.Save(appVersion, forceAppVersion: true, includeImages: true);
                     }
                     continue;
                 }
                 
                 var manualInstall = new LiveryManifest
                 {
-                    Source = LiverySource.DcsLiveriesFolder,
+                    Source = LiverySource.Local,
                     Name = name,
                     IsManualInstall = true,
                     Path = liveryDirectory,
@@ -93,7 +93,7 @@ public class LiveryImporter(
 
                 logger.WithManifest(manualInstall).Debug("Imported {LiveryName} ({LiverySource})", manualInstall.Name, manualInstall.Source);
                 count++;
-                await manualInstall.Save(appVersion, allowOverwrite: true, hasPersonalCoverImage: false);
+                await manualInstall.Save(appVersion, forceAppVersion: true, includeImages: false);
             }
         }
 

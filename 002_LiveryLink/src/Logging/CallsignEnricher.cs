@@ -15,7 +15,7 @@ public class CallsignEnricher : ILogEventEnricher
     {
         if (DcsConfig.Pilot is not null)
         {
-            var isAnonymous = Settings.Instance.DeveloperDiagnostics == SendTelemetry.Anonymously;
+            var isAnonymous = Settings.Instance.DeveloperDiagnostics == SendTelemetry.Anonymous;
             
             // Uses the anonymised name when telemetry is anonymous or no real callsign exists.
             var pilot = isAnonymous || DcsConfig.Pilot.Callsign is null

@@ -1,5 +1,5 @@
 using LiveryLink.Core;
-using LiveryLink.Core.Event;
+using static LiveryLink.Core.Event;
 using LiveryLink.Core.DcsMod;
 
 namespace LiveryLink.Services;
@@ -18,7 +18,7 @@ public class DcsExitHandler : IDcsExitHandler
 
     public DcsExitHandler(IShutdownOrchestrator shutdownOrchestrator, IDcsModInstaller modInstaller)
     {
-        Dcs.OnProcessExited += Dcs_OnProcessExit;
+        Event.Dcs.OnProcessExited += Dcs_OnProcessExit;
         _shutdownOrchestrator = shutdownOrchestrator;
         _modInstaller = modInstaller;
     }

@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Runtime.InteropServices;
-using LiveryLink.Utils;
 using Microsoft.Win32;
 
 namespace LiveryLink.Services;

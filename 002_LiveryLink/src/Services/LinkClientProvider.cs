@@ -1,7 +1,7 @@
 using System.Net;
 using System.Threading.Tasks;
 using LiveryLink.Core;
-using LiveryLink.Core.Event;
+using static LiveryLink.Core.Event;
 using LiveryLink.Core.Handlers;
 using LiveryLink.Dcs.Messages;
 using Microsoft.Extensions.DependencyInjection;
@@ -31,8 +31,8 @@ public sealed class LinkClientProvider
         _appVersion = appVersion;
         _browser = browser;
 
-        Dcs.OnConnect += Dcs_OnConnect;
-        Dcs.OnDisconnect += Dcs_OnDisconnect;
+        Event.Dcs.OnConnect += Dcs_OnConnect;
+        Event.Dcs.OnDisconnect += Dcs_OnDisconnect;
     }
 
     public async Task ConnectAsync(IPAddress ipAddress, int port, string playerName)

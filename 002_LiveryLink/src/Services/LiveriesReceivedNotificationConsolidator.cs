@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using LiveryLink.Core;
-using LiveryLink.Core.Event;
+using static LiveryLink.Core.Event;
 
 namespace LiveryLink.Services;
 
@@ -19,7 +19,7 @@ public class LiveriesReceivedNotificationConsolidator
     {
         _notificationService = notificationService;
 
-        Livery.OnReceived += Livery_OnReceived;
+        Event.Livery.OnReceived += Livery_OnReceived;
     }
 
     private void Livery_OnReceived(object? sender, LiveryManifest manifest)

@@ -7,7 +7,7 @@ using LiveryLink.Common.Exceptions;
 using LiveryLink.Common.UI;
 using LiveryLink.Core;
 using LiveryLink.Core.Comparers;
-using LiveryLink.Core.Event;
+using static LiveryLink.Core.Event;
 using LiveryLink.Core.Installer;
 using LiveryLink.Core.Installer.Downloading;
 using LiveryLink.Core.Installer.Extraction;
@@ -105,7 +105,7 @@ public class LiveryInstallService : ILiveryInstallService
             using InstallationProgress progress = _notificationService.StartLiveryInstall("Preparing...");
             var manifest = new LiveryManifest
             {
-                Source = LiverySource.Manual,
+                Source = LiverySource.Local,
                 IsManualInstall = true
             };
             _liveryExtractorProvider.Create(filename, progress);
@@ -150,7 +150,7 @@ public class LiveryInstallService : ILiveryInstallService
 
         int queuedCount = 0;
 
-        var grouped = shares.Where(s => s.Source == LiverySource.DcsLiveryPacks)
+        var grouped = shares.Where(s => s.Source == LiverySource.UserFiles)
                        .GroupBy(s => s.Id);
 
         foreach (IGrouping<int?, LiveryShare> group in grouped)
@@ -161,13 +161,13 @@ public class LiveryInstallService : ILiveryInstallService
             {
                 switch (Settings.Instance.LiveryPackStrategy)
                 {
-                    case LiveryPackStrategy.ShowNotification:
+                    case LiveryPackStrategy.None:
                         continue;
-                    case LiveryPackStrategy.DownloadAll:
+                    case LiveryPackStrategy.Specified:
                         _queue.Enqueue((first, group.Select(g => g.Name).ToArray()));
                         queuedCount++;
                         break;
-                    case LiveryPackStrategy.DownloadSingle:
+                    case LiveryPackStrategy.All:
                         _queue.Enqueue((first, null!));
                         queuedCount++;
                         break;
@@ -180,10 +180,10 @@ public class LiveryInstallService : ILiveryInstallService
             }
         }
 
-        var fileGroups = shares.Where(s => s is { Source: LiverySource.FileHost, FileId: not null})
+        var fileGroups = shares.Where(s => s is { Source: LiverySource.GoogleDrive, FileId: not null})
                                .GroupBy(s => s.FileId);
 
-        var streamGrouped = shares.Where(s => s.Source != LiverySource.DcsLiveryPacks && s.Source != LiverySource.FileHost && !string.IsNullOrWhiteSpace(s.DownloadUrl))
+        var streamGrouped = shares.Where(s => s.Source != LiverySource.UserFiles && s.Source != LiverySource.GoogleDrive && !string.IsNullOrWhiteSpace(s.DownloadUrl))
                                   .GroupBy(s => s.DownloadUrl).Concat(fileGroups);
 
         if (Settings.Instance.AllowUntrustedDownloads is false)
@@ -209,13 +209,13 @@ public class LiveryInstallService : ILiveryInstallService
             {
                 switch (Settings.Instance.LiveryPackStrategy)
                 {
-                    case LiveryPackStrategy.ShowNotification:
+                    case LiveryPackStrategy.None:
                         continue;
-                    case LiveryPackStrategy.DownloadAll:
+                    case LiveryPackStrategy.Specified:
                         _queue.Enqueue((first, streamGroup.Select(g => g.Name).ToArray()));
                         queuedCount++;
                         break;
-                    case LiveryPackStrategy.DownloadSingle:
+                    case LiveryPackStrategy.All:
                         _queue.Enqueue((first, null!));
                         queuedCount++;
                         break;
@@ -308,10 +308,10 @@ public class LiveryInstallService : ILiveryInstallService
         {
             switch (Settings.Instance.MultiModuleStrategy)
             {
-                case MultiModuleStrategy.NoMultiModule:
+                case MultiModuleStrategy.Specified:
                     units = new[] { livery.Manifest.Unit! };
                     break;
-                case MultiModuleStrategy.MultiModuleIfPossible:
+                case MultiModuleStrategy.All:
                     if (livery.Manifest.Module is null)
                     {
                         _logger.Warning("Could only install shared livery ({Name}) for the specified Unit, couldn't find any compatible modules", livery.Manifest.Name);
@@ -328,7 +328,7 @@ public class LiveryInstallService : ILiveryInstallService
 
         if (livery.Manifest.Cover?.Bytes?.Length > 0)
         {
-            livery.Manifest.Thumbnail = new LiveryImage(ImageType.Thumbnail,
+            livery.Manifest.Thumbnail = new LiveryImage(ImageType.Thumb,
                                                         livery.Manifest.Cover.Bytes.ResizeImage(512),
                                                         livery.Manifest.Cover.FileType);
         }

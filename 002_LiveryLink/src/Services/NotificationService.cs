@@ -1,7 +1,8 @@
 using LiveryLink.Common;
 using LiveryLink.Common.Extensions;
+using LiveryLink.Common.UI;
 using LiveryLink.Core;
-using LiveryLink.Core.Event;
+using static LiveryLink.Core.Event;
 using Notification.Wpf;
 using Serilog;
 using System.Diagnostics;

@@ -1,5 +1,5 @@
 using LiveryLink.Core;
-using LiveryLink.Core.Event;
+using static LiveryLink.Core.Event;
 
 namespace LiveryLink.Services;
 

@@ -134,13 +134,13 @@ public partial class SettingsViewModel : ObservableObject
         LiveryPackStrategySelectedIndex = (int)Settings.Instance.LiveryPackStrategy;
         // TagInstalledLiveries must be set before TagByCoalition, because its change handler
         // overwrites TagByCoalition with the same value.
-        TagInstalledLiveries = Settings.Instance.TagInstalledLiveries != TagLiveries.Off;
-        TagByCoalition = Settings.Instance.TagInstalledLiveries == TagLiveries.TagByCoalition;
+        TagInstalledLiveries = Settings.Instance.TagInstalledLiveries != TagLiveries.None;
+        TagByCoalition = Settings.Instance.TagInstalledLiveries == TagLiveries.ByCoalition;
         LogToFile = Settings.Instance.LogToFile;
         // Same ordering rule: setting DeveloperDiagnostics triggers a handler that resets
         // IncludeCallsignInLogs, so the callsign flag is set afterwards.
-        DeveloperDiagnostics = Settings.Instance.DeveloperDiagnostics != SendTelemetry.No;
-        IncludeCallsignInLogs = Settings.Instance.DeveloperDiagnostics == SendTelemetry.IncludeCallsign;
+        DeveloperDiagnostics = Settings.Instance.DeveloperDiagnostics != SendTelemetry.None;
+        IncludeCallsignInLogs = Settings.Instance.DeveloperDiagnostics == SendTelemetry.All;
 
         // Shows the stored byte limit in the largest unit where the number stays at or above 1;
         // DownloadUnitSelectedIndex counts how many times it was divided by 1024. For example,
@@ -264,15 +264,15 @@ public partial class SettingsViewModel : ObservableObject
         // implies tagging is on.
         if (TagByCoalition)
         {
-            Settings.Instance.TagInstalledLiveries = TagLiveries.TagByCoalition;
+            Settings.Instance.TagInstalledLiveries = TagLiveries.ByCoalition;
         }
         else if (TagInstalledLiveries)
         {
-            Settings.Instance.TagInstalledLiveries = TagLiveries.TagByAircraftType;
+            Settings.Instance.TagInstalledLiveries = TagLiveries.Simple;
         }
         else
         {
-            Settings.Instance.TagInstalledLiveries = TagLiveries.Off;
+            Settings.Instance.TagInstalledLiveries = TagLiveries.None;
         }
 
         if (Settings.Instance.TagInstalledLiveries != previousLiveryTagSettings)
@@ -283,15 +283,15 @@ public partial class SettingsViewModel : ObservableObject
         // IncludeCallsign is checked first because it already implies diagnostics are on.
         if (IncludeCallsignInLogs)
         {
-            Settings.Instance.DeveloperDiagnostics = SendTelemetry.IncludeCallsign;
+            Settings.Instance.DeveloperDiagnostics = SendTelemetry.All;
         }
         else if (DeveloperDiagnostics)
         {
-            Settings.Instance.DeveloperDiagnostics = SendTelemetry.Yes;
+            Settings.Instance.DeveloperDiagnostics = SendTelemetry.Anonymous;
         }
         else
         {
-            Settings.Instance.DeveloperDiagnostics = SendTelemetry.No;
+            Settings.Instance.DeveloperDiagnostics = SendTelemetry.None;
         }
 
         if (DownloadSpeedLimit.HasValue)

@@ -9,6 +9,7 @@ namespace LiveryLink.Dcs {
 		Disconnect,
 		Connect,
 		Slot,
-		TakeOff
+		TakeOff,
+		Unknown
 	}
 }

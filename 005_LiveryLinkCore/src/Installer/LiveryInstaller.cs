@@ -86,7 +86,7 @@ public class LiveryInstaller : ILiveryInstaller
                     Path = installPath,
                 };
 
-                if ((thisManifest.Source == LiverySource.EagleDynamics || thisManifest.Source == LiverySource.GoogleDrive)
+                if ((thisManifest.Source == LiverySource.UserFiles || thisManifest.Source == LiverySource.GoogleDrive)
                     && string.IsNullOrWhiteSpace(thisManifest.IdString))
                 {
                     _logger.WithManifest(thisManifest).Warning("Missing IdString in {Method}", nameof(InstallAsync));

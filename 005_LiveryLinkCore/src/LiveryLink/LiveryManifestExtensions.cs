@@ -54,7 +54,7 @@ public static partial class LiveryManifestExtensions
     {
         return new LiveryShare
         {
-            Source = LiverySource.EagleDynamics,
+            Source = LiverySource.UserFiles,
             Id = manifest.Id,
             Version = manifest.Version,
             Name = BulletRegex().Replace(manifest.Name, string.Empty),

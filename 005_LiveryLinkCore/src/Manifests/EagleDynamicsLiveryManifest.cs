@@ -16,7 +16,7 @@ public sealed record EagleDynamicsLiveryManifest : LiveryManifest, IEquatable<Ea
 
     public override string Url => $"https://www.digitalcombatsimulator.com/en/files/{Id}/";
 
-    public override LiverySource Source => LiverySource.EagleDynamics;
+    public override LiverySource Source => LiverySource.UserFiles;
 
     public override bool CanShare => true;
 

@@ -9,5 +9,6 @@ public interface IUpdateService
 	public event EventHandler<(Version version, Uri uri)> OnAvailable;
 	public event EventHandler<(Version version, string fullPath)> OnDownloaded;
 	public Task CheckForUpdates();
+	public Task ExtractLatestAppAsync(string path);
 	public void Start();
 }

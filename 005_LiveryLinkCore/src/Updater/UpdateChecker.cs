@@ -31,7 +31,7 @@ public sealed class UpdateChecker : IUpdateChecker
         };
     }
 
-    public async Task<(Version version, string fullPath)> CheckAndDownload(bool download, bool notify,
+    public async Task<(Version version, string installerPath)> CheckAndDownload(bool download, bool notify,
         INotifierProgress progress = null)
     {
         var currentVersion = GetAppVersion();

@@ -76,13 +76,25 @@ public sealed class UpdateService : IUpdateService, IAsyncDisposable
             return;
         }
 
-        UpdatePath = fullPath;
+        await ExtractLatestAppAsync(fullPath);
+
+        // Store the version developer intends to run with current update
+        Settings.Instance.ExpectedVersion = version;
+        Settings.Save();
+    }
+
+    /// <summary>
+    /// Takes the updater out of a downloaded release archive and records the archive as UpdatePath.
+    /// </summary>
+    public Task ExtractLatestAppAsync(string path)
+    {
+        UpdatePath = path;
         using var archive = ZipFile.OpenRead(UpdatePath);
         var entry = archive.Entries.FirstOrDefault(e => e.FullName.EndsWith("LiveryLinkUpdater.exe", StringComparison.OrdinalIgnoreCase));
 
         if (entry == null)
         {
-            Log.Warning("Could not find updater v{Version} in archive!", version);
+            Log.Warning("Could not find the updater in {UpdatePath}!", path);
         }
         else
         {
@@ -90,9 +102,7 @@ public sealed class UpdateService : IUpdateService, IAsyncDisposable
             entry.ExtractToFile(targetPath, overwrite: true);
         }
 
-        // Store the version developer intends to run with current update
-        Settings.Instance.ExpectedVersion = version;
-        Settings.Save();
+        return Task.CompletedTask;
     }
 
     public async ValueTask DisposeAsync()

@@ -213,7 +213,7 @@ public partial class App : Application
             {
                 // "anonymous" is true only when DeveloperDiagnostics is Always, and then the
                 // anonymised callsign is sent.
-                var anonymous = Settings.Instance.DeveloperDiagnostics == SendTelemetry.Always;
+                var anonymous = Settings.Instance.DeveloperDiagnostics == SendTelemetry.Anonymous;
                 s.SetTag("anonymous", anonymous.ToString());
                 var id = DcsConfig.Pilot.Guid?.ToString();
                 var username = anonymous ? DcsConfig.Pilot.CallsignAnonymised : DcsConfig.Pilot.Callsign;

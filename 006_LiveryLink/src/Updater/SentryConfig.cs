@@ -1,3 +1,4 @@
+using LiveryLink.Common;
 using LiveryLink.Core;
 using Sentry;
 
@@ -13,7 +14,7 @@ public static class SentryConfig
         {
             if (DcsConfig.Pilot != null)
             {
-                var anonymous = Settings.Instance.DeveloperDiagnostics == SendTelemetry.Always;
+                var anonymous = Settings.Instance.DeveloperDiagnostics == SendTelemetry.Anonymous;
                 s.SetTag("anonymous", anonymous.ToString());
                 var id = DcsConfig.Pilot.Guid?.ToString();
 

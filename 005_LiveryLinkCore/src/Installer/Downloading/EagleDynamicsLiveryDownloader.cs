@@ -12,7 +12,7 @@ public class EagleDynamicsLiveryDownloader : LiveryDownloaderBase<EagleDynamicsL
     private readonly HttpClient _httpClient;
     private readonly ILiveryTracer _trace;
 
-    public LiverySource Source => LiverySource.EagleDynamics;
+    public LiverySource Source => LiverySource.UserFiles;
     public string[] AllowedDownloadHosts => new[]
     {
         "www.digitalcombatsimulator.com",

@@ -28,7 +28,7 @@ public partial class EagleDynamicsLiveryScraper : ILiveryScraper, IDisposable
     private readonly StringHasher _stringHasher;
     private readonly ILiveryTracer _trace;
 
-    public LiverySource Source => LiverySource.EagleDynamics;
+    public LiverySource Source => LiverySource.UserFiles;
 
     public string[] AllowedDownloadHosts => [
         "www.digitalcombatsimulator.com",

@@ -12,7 +12,7 @@ namespace LiveryLink.Core.Installer.Scraping;
 /// </summary>
 public class NullScraper : ILiveryScraper
 {
-    public LiverySource Source => LiverySource.NoneSpecified;
+    public LiverySource Source => LiverySource.Unknown;
 
     public string[] AllowedDownloadHosts => Array.Empty<string>();
 
