@@ -32,4 +32,38 @@ public static class BitmapFrameExtensions {
             return null;
         }
     }
+
+    /// <summary>
+    /// The image as an ImageSource, the reverse of ToLiveryImage; null when it cannot be decoded.
+    /// </summary>
+    public static ImageSource ToBitmap(this LiveryImage image) {
+        try {
+            using var stream = new MemoryStream(image.Bytes);
+            var frame = BitmapFrame.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+            frame.Freeze();
+            return frame;
+        } catch {
+            return null;
+        }
+    }
+
+    /// <summary>
+    /// Scales the image so its longer side is at most maxSize, in the format it came in.
+    /// </summary>
+    public static byte[] ResizeImage(this byte[] bytes, int maxSize) {
+        using var input = new MemoryStream(bytes);
+        var decoder = BitmapDecoder.Create(input, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+        var frame = decoder.Frames[0];
+        var longest = Math.Max(frame.PixelWidth, frame.PixelHeight);
+        if (longest <= maxSize) {
+            return bytes;
+        }
+
+        var scale = (double)maxSize / longest;
+        var encoder = BitmapEncoder.Create(decoder.CodecInfo.ContainerFormat);
+        encoder.Frames.Add(BitmapFrame.Create(new TransformedBitmap(frame, new ScaleTransform(scale, scale))));
+        using var output = new MemoryStream();
+        encoder.Save(output);
+        return output.ToArray();
+    }
 }

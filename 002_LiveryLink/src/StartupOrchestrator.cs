@@ -51,19 +51,16 @@ public class StartupOrchestrator
     {
         if (File.Exists(Path.Combine(Default.Folder.Dependencies, Default.File.Motd)))
         {
-            _viewModel.Status.Message = File.ReadAllText(Path.Combine(Default.Folder.Dependencies, Default.File.Motd));
+            _viewModel.ConnectedText = File.ReadAllText(Path.Combine(Default.Folder.Dependencies, Default.File.Motd));
         }
 
         // A downloaded update ends startup immediately; the updater is launched by Shutdown.
-        if (!Settings.Instance.SkipStartupUpdater)
-        {
-            var updated = await _updateService.DownloadLatestAppAsync();
+        await _updateService.CheckForUpdates();
 
-            if (updated)
-            {
-                _shutdownOrchestrator.Shutdown();
-                return;
-            }
+        if (!string.IsNullOrEmpty(_updateService.UpdatePath))
+        {
+            _shutdownOrchestrator.Shutdown();
+            return;
         }
 
         if (IsRunningFromZip())
@@ -86,7 +83,7 @@ public class StartupOrchestrator
                 // observed here.
                 _ = _updateService.ExtractLatestAppAsync(
                     Path.Combine(
-                        Default.Folder.UpdateDownloads,
+                        Default.Folder.UpdatesDownload,
                         $"{Default.File.InstallerPrefix}.zip"));
                 _shutdownOrchestrator.Shutdown();
                 return;
@@ -118,41 +115,10 @@ public class StartupOrchestrator
         // Ensure folders exist
         Directory.CreateDirectory(Path.Combine(Default.Folder.LiveriesDownload));
 
-        // Add the auto launch
-        var autoLaunch = new AutoLaunch(
-            "LiveryLink",
-            _updateService.ExecutablePath,
-            _appVersion);
-
-        // The setting mirrors the actual autolaunch state each start, overwriting any stored
-        // value.
-        Settings.Instance.AutoLaunch = autoLaunch.IsEnabled();
-
         // Update the registry
         UpdateRegistry();
         
-        _viewModel.DcsVersionsInstalled.Clear();
-        foreach (var availableVersion in _liveryBrowser.AvailableVersions)
-        {
-            _viewModel.DcsVersionsInstalled.Add(availableVersion);
-        }
-
-        _viewModel.SelectedDcsVersion = _liveryBrowser.CurrentDcsVersion;
-
-        // Modules load before skins and units, which presumably depend on them.
-        await _viewModel.LoadModules();
-        
-        await _viewModel.LoadSkins(false, false);
-
-        _viewModel.LoadUnits();
-        _viewModel.LoadAuthors();
-
-        if (!Settings.Instance.SkipStartupUpdater)
-        {
-            // Not awaited, so refreshing installed livery data runs in the background after
-            // startup returns.
-            _ = _liveryImporter.UpdateInstalledLiveryData();
-        }
+        await _liveryBrowser.LoadLiveries();
     }
 
     private bool IsRunningFromZip()

@@ -236,7 +236,7 @@ public class LiveryInstallService : ILiveryInstallService
 
     private async Task DownloadAndInstall(LiveryManifest manifest, InstallationProgress? progress = null, params string[] liveriesToInstall)
     {
-        string tempFile = Path.ChangeExtension(await manifest.DownloadUrl!.DownloadToTempFileAsync(progress), manifest.FileType) ?? throw new LiveryInstallerException("Failed to download");
+        string tempFile = await _liveryDownloaderProvider.Create(manifest).DownloadAsync(manifest, Default.Folder.LiveriesDownload, Settings.Instance.DownloadSpeedLimit, progress);
 
         IEnumerable<Livery> liveries = await ExtractLiveries(manifest, tempFile, progress);
 

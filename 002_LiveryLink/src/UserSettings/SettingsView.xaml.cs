@@ -27,6 +27,11 @@ public partial class SettingsView : UserControl
         e.Handled = regex.IsMatch(e.Text);
     }
 
+    private void Theme_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        (DataContext as SettingsViewModel)?.ThemeChangedCommand.Execute(null);
+    }
+
     private void DownloadSpeedLimitTextBox_PreviewKeyDown(object sender, KeyEventArgs e)
     {
         // Space doesn't raise PreviewTextInput, so it is blocked separately here.

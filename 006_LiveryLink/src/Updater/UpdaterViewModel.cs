@@ -9,7 +9,6 @@ using LiveryLink.Core.DcsMod;
 using LiveryLink.Core.Updater;
 using LiveryLink.Server.Core;
 using Notification.Wpf;
-using Notification.Wpf.Base.Options;
 using Sentry;
 
 namespace LiveryLink.Updater;

@@ -1,0 +1,54 @@
+// Stand-in for the Honeycomb.Serilog.Sink package (no registry here serves it): sends batches of
+// Serilog events as JSON to the Honeycomb batch endpoint of a dataset, with the API key. Without a
+// key nothing is sent.
+using System.Net.Http.Json;
+using Serilog;
+using Serilog.Configuration;
+using Serilog.Core;
+using Serilog.Events;
+
+namespace Honeycomb.Serilog.Sink;
+
+public class HoneycombSink : IBatchedLogEventSink
+{
+    private readonly HttpClient _httpClient;
+    private readonly string _dataset;
+    private readonly string _apiKey;
+
+    public HoneycombSink(string dataset, string apiKey, string apiEndpoint, HttpMessageHandler? handler = null)
+    {
+        _httpClient = new HttpClient(handler ?? new HttpClientHandler()) { BaseAddress = new Uri(apiEndpoint) };
+        _dataset = dataset;
+        _apiKey = apiKey;
+    }
+
+    public async Task EmitBatchAsync(IReadOnlyCollection<LogEvent> batch)
+    {
+        if (string.IsNullOrEmpty(_apiKey)) return;
+
+        var events = batch.Select(e => new
+        {
+            time = e.Timestamp.UtcDateTime.ToString("O"),
+            data = e.Properties
+                .ToDictionary(p => p.Key, p => p.Value is ScalarValue s ? s.Value : (object)p.Value.ToString())
+                .Append(new("level", e.Level.ToString()))
+                .Append(new("message", e.RenderMessage()))
+                .Append(new("exception", e.Exception?.ToString()))
+                .ToDictionary(),
+        });
+
+        using var request = new HttpRequestMessage(HttpMethod.Post, $"1/batch/{Uri.EscapeDataString(_dataset)}")
+        {
+            Content = JsonContent.Create(events),
+        };
+        request.Headers.Add("X-Honeycomb-Team", _apiKey);
+        using var response = await _httpClient.SendAsync(request);
+        response.EnsureSuccessStatusCode();
+    }
+}
+
+public static class HoneycombSinkExtensions
+{
+    public static LoggerConfiguration HoneycombSink(this LoggerSinkConfiguration sinkConfiguration, string dataset, string apiKey, string apiEndpoint = "https://api.honeycomb.io/")
+        => sinkConfiguration.Sink(new HoneycombSink(dataset, apiKey, apiEndpoint), new BatchingOptions());
+}
