@@ -1,0 +1,38 @@
+using LiveryLink.Core;
+using LiveryLink.Core.DcsMod;
+using Xunit;
+
+namespace LiveryLink.Tests;
+
+public class DcsModTests
+{
+    [Fact]
+    public async Task Installed_mod_is_up_to_date_and_removing_it_uninstalls_it()
+    {
+        TestEnvironment.ConfigureSettings();
+        var installer = new EmbeddedDcsModInstaller(TestEnvironment.AppVersion);
+
+        await installer.InstallMod();
+        var state = DcsState.GetCurrent();
+        Assert.True(state.IsInstalled);
+        Assert.True(state.IsUpToDate(TestEnvironment.AppVersion));
+        Assert.Equal(TestEnvironment.AppVersion, state.ScriptVersion);
+
+        installer.RemoveMod();
+        Assert.True(DcsState.GetCurrent().IsUninstalled);
+    }
+
+    [Fact]
+    public async Task Mod_of_an_older_version_is_not_up_to_date_until_the_updater_installs_both_folders()
+    {
+        TestEnvironment.ConfigureSettings();
+        await new EmbeddedDcsModInstaller(new Version(0, 29, 0)).InstallMod();
+        Assert.False(DcsState.GetCurrent().IsUpToDate(TestEnvironment.AppVersion));
+
+        var installer = new EmbeddedDcsModInstaller(TestEnvironment.AppVersion);
+        await installer.InstallFolder("Mods");
+        Assert.False(DcsState.GetCurrent().IsUpToDate(TestEnvironment.AppVersion));
+        await installer.InstallFolder("Scripts");
+        Assert.True(DcsState.GetCurrent().IsUpToDate(TestEnvironment.AppVersion));
+    }
+}
