@@ -112,6 +112,9 @@ public class StartupOrchestrator
             return;
         }
 
+        // Loads the pilot's callsign for the logs and crash reports, once the folders are known.
+        _ = DcsConfig.GetPilotDetails();
+
         // Ensure folders exist
         Directory.CreateDirectory(Path.Combine(Default.Folder.LiveriesDownload));
 

@@ -86,7 +86,7 @@ public sealed class UpdateService : IUpdateService, IAsyncDisposable
     /// <summary>
     /// Takes the updater out of a downloaded release archive and records the archive as UpdatePath.
     /// </summary>
-    public Task ExtractLatestAppAsync(string path)
+    public Task ExtractLatestAppAsync(string path) => Task.Run(() =>
     {
         UpdatePath = path;
         using var archive = ZipFile.OpenRead(UpdatePath);
@@ -101,9 +101,7 @@ public sealed class UpdateService : IUpdateService, IAsyncDisposable
             var targetPath = Path.Combine(Path.GetDirectoryName(Environment.ProcessPath), "LiveryLinkUpdater.exe");
             entry.ExtractToFile(targetPath, overwrite: true);
         }
-
-        return Task.CompletedTask;
-    }
+    });
 
     public async ValueTask DisposeAsync()
     {
