@@ -21,20 +21,18 @@ public class TcpClient : IDisposable
 
     public bool IsConnected { get; private set; }
 
-    public bool IsDisposed => _disposed;
-
     /// <summary>
     /// Starts connecting in the background; false when already connected or disposed.
     /// </summary>
     public virtual bool ConnectAsync()
     {
+        Socket socket;
         lock (_lock)
         {
             if (IsConnected || _disposed) return false;
-            _socket = new Socket(_endpoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
+            _socket = socket = new Socket(_endpoint.AddressFamily, SocketType.Stream, ProtocolType.Tcp) { NoDelay = true };
         }
 
-        var socket = _socket;
         Task.Run(async () =>
         {
             try
@@ -65,6 +63,7 @@ public class TcpClient : IDisposable
             socket = _socket;
             _socket = null;
             _receiving = false;
+            IsConnected = false;
         }
 
         OnDisconnecting();
@@ -76,7 +75,6 @@ public class TcpClient : IDisposable
         {
         }
         socket?.Dispose();
-        IsConnected = false;
         OnDisconnected();
         return true;
     }
@@ -88,28 +86,31 @@ public class TcpClient : IDisposable
         return true;
     }
 
+    /// <summary>
+    /// Sends in the caller's order; false when not connected or the send failed.
+    /// </summary>
     public virtual bool SendAsync(string text)
     {
         var socket = _socket;
         if (!IsConnected || socket is null) return false;
-        var bytes = Encoding.UTF8.GetBytes(text);
-        Task.Run(async () =>
+        try
         {
-            try
+            lock (socket)
             {
-                lock (socket)
-                {
-                    socket.Send(bytes);
-                }
+                socket.Send(Encoding.UTF8.GetBytes(text));
             }
-            catch (Exception e) when (e is SocketException or ObjectDisposedException)
-            {
-                if (e is SocketException se) OnError(se.SocketErrorCode);
-                Disconnect();
-            }
-            await Task.CompletedTask;
-        });
-        return true;
+            return true;
+        }
+        catch (SocketException e)
+        {
+            OnError(e.SocketErrorCode);
+            DisconnectAsync();
+            return false;
+        }
+        catch (ObjectDisposedException)
+        {
+            return false;
+        }
     }
 
     /// <summary>
