@@ -72,6 +72,13 @@ public partial class EmbeddedDcsModInstaller : IDcsModInstaller
             }
         }
 
+        // The mod's own folder goes too, once empty.
+        var modFolder = Path.GetDirectoryName(TargetPath(ResourcesIn("Mods").First()))!;
+        if (Path.GetFileName(modFolder) == "DCS-LiveryLink" && Directory.Exists(modFolder) && !Directory.EnumerateFileSystemEntries(modFolder).Any())
+        {
+            Directory.Delete(modFolder);
+        }
+
         Event.Notify.Success("The Livery Link DCS mod has been removed.");
     }
 
