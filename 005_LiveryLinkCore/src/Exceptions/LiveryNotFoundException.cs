@@ -10,8 +10,5 @@ public class LiveryNotFoundException : LiveryLinkException
     public LiveryNotFoundException(HttpRequestException innerException, LiveryManifest manifest)
         : base($"\"{manifest.Name}\" could not be found, it may have been removed from {manifest.Url}", innerException)
     {
-        Manifest = manifest;
     }
-
-    public LiveryManifest Manifest { get; }
 }
