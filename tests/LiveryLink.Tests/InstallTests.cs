@@ -55,24 +55,29 @@ public class InstallTests
         return path;
     }
 
-    private static void AssertInstalled(string liveriesFolder, string liveryFolder, string texture)
+    private static void AssertInstalled(string liveriesFolder, string liveryFolder, string texture, string unit = "F-16C_50", string name = "My Viper")
     {
-        var folder = Path.Combine(liveriesFolder, "F-16C_50", liveryFolder);
+        var folder = Path.Combine(liveriesFolder, unit, liveryFolder);
         Assert.True(File.Exists(Path.Combine(folder, texture)));
         var manifest = LiveryManifest.ReadFromFile(Path.Combine(folder, "manifest.json"), out _)!;
-        Assert.Equal("My Viper", manifest.Name);
-        Assert.Equal("F-16C_50", manifest.Unit);
+        Assert.Equal(name, manifest.Name);
+        Assert.Equal(unit, manifest.Unit);
         var description = File.ReadAllText(Path.Combine(folder, "description.lua"));
-        Assert.Contains("name = \"• My Viper\"", description);
+        Assert.Contains($"name = \"• {name}\"", description);
         Assert.Contains("countries = {}", description);
         Assert.Contains("order = -255", description);
     }
 
     [Fact]
-    public async Task Zip_archive_is_installed_with_manifest_and_tagged_description()
+    public async Task Zip_archive_installs_each_livery_in_its_own_unit_folder_with_its_own_manifest()
     {
-        var liveries = await InstallFromFile(WriteArchive("viper.zip", ViperZip()));
+        var hornet = "FA-18C_hornet/VFA-Hornet/";
+        var archive = Zip(("F-16C_50/My Livery/description.lua", Encoding.UTF8.GetBytes(Description)), ("F-16C_50/My Livery/viper_main.dds", [1, 2, 3]),
+            (hornet + "description.lua", Encoding.UTF8.GetBytes("livery = {\n\t{\"f18c1\", 0, \"hornet_main\", false};\n}\ncountries = {\"USA\"}\n")),
+            (hornet + "hornet_main.dds", [4, 5, 6]));
+        var liveries = await InstallFromFile(WriteArchive("pack.zip", archive));
         AssertInstalled(liveries, "My Livery", "viper_main.dds");
+        AssertInstalled(liveries, "VFA-Hornet", "hornet_main.dds", "FA-18C_hornet", "VFA-Hornet");
     }
 
     [Fact]

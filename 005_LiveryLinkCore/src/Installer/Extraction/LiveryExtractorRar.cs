@@ -57,12 +57,13 @@ public class LiveryExtractorRar(
                 ? RarArchive.Open(filename)
                 : RarArchive.Open(stream);
 
-            var liveries = archive.Entries
+            // Each livery gets its own copy of the manifest, carrying the livery count.
+            var descriptionFiles = archive.Entries
                 .Where(e => e.Key != null && e.Key.IsDescriptionFile())
-                .Select(e => new Livery(e.Key!, Delimiter, filename, manifest))
                 .ToList();
 
-            manifest.LiveryCount = liveries.Count;
+            manifest.LiveryCount = descriptionFiles.Count;
+            var liveries = descriptionFiles.Select(e => new Livery(e.Key!, Delimiter, filename, manifest with { })).ToList();
 
             // A solid archive lists every entry so unwanted ones can be drained in order;
             // otherwise only description, texture and archive entries are kept.
@@ -116,7 +117,7 @@ public class LiveryExtractorRar(
 
                 if (livery == null) continue;
 
-                // Each livery gets its own copy of the manifest so size and parts stay per livery.
+                // Each livery holds its own copy of the manifest, so size and parts stay per livery.
                 livery.Manifest ??= manifest with { };
                 await using var ms = new MemoryStream();
 

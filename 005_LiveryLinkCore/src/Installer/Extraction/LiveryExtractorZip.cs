@@ -50,10 +50,12 @@ public class LiveryExtractorZip : LiveryExtractorBase, ILiveryExtractor, IDispos
                 : ZipFile.OpenRead(filename);
                 
 
-            // Each description file found in the archive defines one livery; the file count
-            // becomes the manifest's livery count before nested archives add more.
-            var liveries = archive.Entries.Where(e => e.FullName.IsDescriptionFile()).Select(e => new Livery(e.FullName, Delimiter, filename, manifest)).ToList();
-            manifest.LiveryCount = liveries.Count;
+            // Each description file found in the archive defines one livery with its own copy of
+            // the manifest; the file count becomes the manifest's livery count, carried on each
+            // copy, before nested archives add more.
+            var descriptionFiles = archive.Entries.Where(e => e.FullName.IsDescriptionFile()).ToList();
+            manifest.LiveryCount = descriptionFiles.Count;
+            var liveries = descriptionFiles.Select(e => new Livery(e.FullName, Delimiter, filename, manifest with { })).ToList();
 
             // Only description, texture and nested archive entries are read; the progress total
             // counts all three, so skipped nested archives leave progress short of the total.
@@ -98,8 +100,8 @@ public class LiveryExtractorZip : LiveryExtractorBase, ILiveryExtractor, IDispos
                     if (livery is not null)
                     {
                         _trace.ExtractStarted(livery, filename);
-                        // Each livery gets its own copy of the manifest so per-livery size and
-                        // parts don't write into the shared one.
+                        // Each livery holds its own copy of the manifest from the listing above,
+                        // so per-livery size and parts don't write into the shared one.
                         livery.Manifest ??= manifest with {};
 
                         await using var fileContentMemory = new MemoryStream();
