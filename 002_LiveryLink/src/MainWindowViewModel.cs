@@ -262,14 +262,14 @@ public partial class MainWindowViewModel : ObservableObject
             case MessageBoxResult.Yes:
                 Log.Debug("Remove Mod: Killing DCS");
 
-                _dcsExitHandler.InstallMod = true;
+                _dcsExitHandler.RemoveMod = true;
                 _dcsClient.Kill();
                 break;
 
             case MessageBoxResult.No:
                 Log.Debug("Remove Mod: Waiting for DCS to exit");
                 Notify.Info("The mod will be removed when DCS exits.");
-                _dcsExitHandler.InstallMod = true;
+                _dcsExitHandler.RemoveMod = true;
                 break;
         }
     }

@@ -121,7 +121,7 @@ public class StartupOrchestrator
         // Update the registry
         UpdateRegistry();
         
-        await _liveryBrowser.LoadLiveries();
+        await _liveryBrowser.LoadLiveries(true);
     }
 
     private bool IsRunningFromZip()

@@ -6,5 +6,6 @@ namespace LiveryLink.Core;
 public interface IDcsExitHandler
 {
 	bool InstallMod { get; set; }
+	bool RemoveMod { get; set; }
 	bool WasAutoLaunched { get; set; }
 }

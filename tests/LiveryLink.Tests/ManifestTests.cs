@@ -24,6 +24,7 @@ public class ManifestTests
     [Theory]
     [InlineData("""{ "Id": 5, "Name": "Viper" }""", typeof(EagleDynamicsLiveryManifest), LiverySource.UserFiles)]
     [InlineData("""{ "FileId": "abc123", "Name": "Viper" }""", typeof(GoogleDriveLiveryManifest), LiverySource.GoogleDrive)]
+    [InlineData("""{ "Source": "GoogleDrive", "DownloadUrl": "https://drive.google.com/file/d/abc123/view" }""", typeof(GoogleDriveLiveryManifest), LiverySource.GoogleDrive)]
     [InlineData("""{ "Name": "Viper", "Author": "" }""", typeof(LiveryManifest), LiverySource.Other)]
     [InlineData("""{ "Name": "Viper", "Author": "Pilot" }""", typeof(LiveryManifest), LiverySource.Unknown)]
     public void Manifest_type_is_picked_from_its_json(string json, Type type, LiverySource source)

@@ -15,6 +15,7 @@ public class DcsExitHandler : IDcsExitHandler
 
     public bool WasAutoLaunched { get; set; }
     public bool InstallMod { get; set; } = false;
+    public bool RemoveMod { get; set; } = false;
 
     public DcsExitHandler(IShutdownOrchestrator shutdownOrchestrator, IDcsModInstaller modInstaller)
     {
@@ -31,6 +32,11 @@ public class DcsExitHandler : IDcsExitHandler
             // never shut down in the same exit when the mod is to be installed.
             Task.Run(() => _modInstaller.InstallMod(5000));
             return;
+        }
+
+        if (RemoveMod)
+        {
+            _modInstaller.RemoveMod();
         }
 
         if (WasAutoLaunched)

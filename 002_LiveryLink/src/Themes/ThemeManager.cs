@@ -56,8 +56,8 @@ public static class ThemeManager
 
     public static void ApplyTheme(string themeName)
     {
-        // Any name other than "Light" (case-insensitive), apart from null or empty, falls back to
-        // Dark.
+        // Any name other than "Light" (case-insensitive), apart from null, empty or "System",
+        // falls back to Dark.
         themeName = IsLightTheme(themeName) ? "Light" : "Dark";
 
         ResourceDictionary colorConfigDict = new()
@@ -96,8 +96,9 @@ public static class ThemeManager
 
     private static bool IsLightTheme(string themeName)
     {
-        // Null or empty means follow the OS. A missing key or a non-integer value counts as dark.
-        if (string.IsNullOrEmpty(themeName))
+        // Null, empty or the settings' "System" choice means follow the OS. A missing key or a
+        // non-integer value counts as dark.
+        if (string.IsNullOrEmpty(themeName) || themeName.Equals("System", StringComparison.OrdinalIgnoreCase))
         {
             // We're on automatic mode. Check the OS theme.
 

@@ -13,7 +13,7 @@ public sealed partial record GoogleDriveLiveryManifest : LiveryManifest
 {
     private string DebuggerDisplay => $"[{GetType().Name}/{Source}] {Name} ({Module?.Name})";
 
-    public required string FileId { get; set; }
+    public string FileId { get; set; }
 
     public override string IdString => FileId;
     public override string Url => $"https://drive.google.com/file/d/{FileId}";
