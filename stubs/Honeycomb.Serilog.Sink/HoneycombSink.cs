@@ -15,9 +15,9 @@ public class HoneycombSink : IBatchedLogEventSink
     private readonly string _dataset;
     private readonly string _apiKey;
 
-    public HoneycombSink(string dataset, string apiKey, string apiEndpoint, HttpMessageHandler? handler = null)
+    public HoneycombSink(string dataset, string apiKey, string apiEndpoint)
     {
-        _httpClient = new HttpClient(handler ?? new HttpClientHandler()) { BaseAddress = new Uri(apiEndpoint) };
+        _httpClient = new HttpClient { BaseAddress = new Uri(apiEndpoint) };
         _dataset = dataset;
         _apiKey = apiKey;
     }
@@ -29,12 +29,14 @@ public class HoneycombSink : IBatchedLogEventSink
         var events = batch.Select(e => new
         {
             time = e.Timestamp.UtcDateTime.ToString("O"),
-            data = e.Properties
-                .ToDictionary(p => p.Key, p => p.Value is ScalarValue s ? s.Value : (object)p.Value.ToString())
-                .Append(new("level", e.Level.ToString()))
-                .Append(new("message", e.RenderMessage()))
-                .Append(new("exception", e.Exception?.ToString()))
-                .ToDictionary(),
+            // The sink's keys replace event properties of the same name (the app adds "message").
+            data = new Dictionary<string, object?>(e.Properties
+                .ToDictionary(p => p.Key, p => p.Value is ScalarValue s ? s.Value : (object?)p.Value.ToString()))
+            {
+                ["level"] = e.Level.ToString(),
+                ["message"] = e.RenderMessage(),
+                ["exception"] = e.Exception?.ToString(),
+            },
         });
 
         using var request = new HttpRequestMessage(HttpMethod.Post, $"1/batch/{Uri.EscapeDataString(_dataset)}")

@@ -9,11 +9,11 @@ using Notification.Wpf.Classes;
 
 namespace Notification.Wpf
 {
-    public enum NotificationType { Information, Success, Warning, Error, Notification }
+    public enum NotificationType { Error, Notification }
 
-    public enum NotificationTextTrimType { NoTrim, Trim }
+    public enum NotificationTextTrimType { NoTrim }
 
-    public enum ImagePosition { Left, Top, Right, Bottom }
+    public enum ImagePosition { Left }
 
     public class NotificationImage
     {
@@ -45,13 +45,7 @@ namespace Notification.Wpf
         {
             var text = new StackPanel { Margin = new Thickness(8) };
             text.Children.Add(new TextBlock { Text = content.Title, FontWeight = FontWeights.Bold });
-            text.Children.Add(new TextBlock
-            {
-                Text = content.Message,
-                TextWrapping = TextWrapping.Wrap,
-                TextTrimming = content.TrimType == NotificationTextTrimType.NoTrim ? TextTrimming.None : TextTrimming.CharacterEllipsis,
-                MaxHeight = content.TrimType == NotificationTextTrimType.NoTrim ? double.PositiveInfinity : content.RowsCount * 18,
-            });
+            text.Children.Add(new TextBlock { Text = content.Message, TextWrapping = TextWrapping.Wrap });
 
             var row = new DockPanel();
             if (content.Image?.Source is not null)

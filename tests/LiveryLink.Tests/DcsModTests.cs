@@ -7,7 +7,7 @@ namespace LiveryLink.Tests;
 public class DcsModTests
 {
     [Fact]
-    public async Task Installed_mod_is_up_to_date_and_removing_it_uninstalls_it()
+    public async Task Installed_mod_is_up_to_date_and_removing_it_uninstalls_it_without_error_when_repeated()
     {
         TestEnvironment.ConfigureSettings();
         var installer = new EmbeddedDcsModInstaller(TestEnvironment.AppVersion);
@@ -18,7 +18,22 @@ public class DcsModTests
         Assert.True(state.IsUpToDate(TestEnvironment.AppVersion));
         Assert.Equal(TestEnvironment.AppVersion, state.ScriptVersion);
 
-        installer.RemoveMod();
+        var errors = new List<string>();
+        EventHandler<string> onError = (_, message) => errors.Add(message);
+        Event.Notify.OnError += onError;
+        try
+        {
+            // Removed twice, then with the folder it was in gone.
+            installer.RemoveMod();
+            installer.RemoveMod();
+            Directory.Delete(Settings.Instance.DcsSavedGamesFolder!, true);
+            installer.RemoveMod();
+        }
+        finally
+        {
+            Event.Notify.OnError -= onError;
+        }
+        Assert.Empty(errors);
         Assert.True(DcsState.GetCurrent().IsUninstalled);
     }
 

@@ -59,7 +59,9 @@ public partial class EmbeddedDcsModInstaller : IDcsModInstaller
 
     public void RemoveMod()
     {
-        foreach (var path in ResourcesIn("Mods").Concat(ResourcesIn("Scripts")).Select(TargetPath))
+        // Only files that are there are removed, so removing twice, or with no Mods folder, is
+        // no error.
+        foreach (var path in ResourcesIn("Mods").Concat(ResourcesIn("Scripts")).Select(TargetPath).Where(File.Exists))
         {
             try
             {

@@ -19,11 +19,13 @@ function LiveryLink.onPlayerConnect(id)
 	if id ~= net.get_my_player_id() or DCS.isServer() then
 		return
 	end
-	local server = net.get_server_host and { net.get_server_host() } or {}
+	-- The server's address is one string, "host:port" or the host alone on DCS's default port.
+	local host = net.get_server_host and net.get_server_host() or ""
+	local ipAddress, port = host:match("^(.-):(%d+)$")
 	send({
 		messageType = "connect",
-		ipAddress = server[1],
-		port = server[2],
+		ipAddress = ipAddress or host,
+		port = tonumber(port) or 10308,
 		playerName = net.get_player_info(id, "name"),
 	})
 end
@@ -32,5 +34,20 @@ function LiveryLink.onSimulationStop()
 	send({ messageType = "disconnect" })
 end
 
+-- Starts Livery Link minimized (-m: closes when DCS exits) from the folder it records in the
+-- registry, without waiting; the app lets only one instance run.
+local function launch()
+	local query = io.popen('reg query "HKCU\\SOFTWARE\\LiveryLink" /v ClientPath 2>nul')
+	if query == nil then
+		return
+	end
+	local clientPath = query:read("*a"):match("ClientPath%s+REG_SZ%s+([^\r\n]+)")
+	query:close()
+	if clientPath then
+		os.execute('start "" "' .. clientPath .. '\\LiveryLink.exe" -m')
+	end
+end
+
 DCS.setUserCallbacks(LiveryLink)
+launch()
 log.write("LiveryLink", log.INFO, "Livery Link hook v" .. version .. " loaded")
