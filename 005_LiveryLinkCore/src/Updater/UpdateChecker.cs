@@ -25,7 +25,11 @@ public sealed class UpdateChecker : IUpdateChecker
     {
         _httpClient = httpClientFactory.CreateClient("UpdateChecker");
         var credentials = new Credentials("<github-token>");
-        _gitHubClient = new GitHubClient(new ProductHeaderValue(_githubUserAgent))
+        // LIVERYLINK_GITHUB_URL points the release check at another server, such as the stand-in
+        // in stubs/ReleaseServer.
+        var githubUrl = Environment.GetEnvironmentVariable("LIVERYLINK_GITHUB_URL");
+        _gitHubClient = new GitHubClient(new ProductHeaderValue(_githubUserAgent),
+            string.IsNullOrEmpty(githubUrl) ? GitHubClient.GitHubApiUrl : new Uri(githubUrl))
         {
             Credentials = credentials
         };
