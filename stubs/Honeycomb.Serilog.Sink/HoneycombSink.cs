@@ -31,7 +31,7 @@ public class HoneycombSink : IBatchedLogEventSink
             time = e.Timestamp.UtcDateTime.ToString("O"),
             // The sink's keys replace event properties of the same name (the app adds "message").
             data = new Dictionary<string, object?>(e.Properties
-                .ToDictionary(p => p.Key, p => p.Value is ScalarValue s ? s.Value : (object?)p.Value.ToString()))
+                .Select(p => KeyValuePair.Create(p.Key, p.Value is ScalarValue s ? s.Value : (object?)p.Value.ToString())))
             {
                 ["level"] = e.Level.ToString(),
                 ["message"] = e.RenderMessage(),

@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using LiveryLink.Core;
 using LiveryLink.Core.FileSystem;
 using LiveryLink.Core.Handlers;
@@ -28,10 +27,7 @@ public sealed class SharingTests : IDisposable
     public SharingTests()
     {
         TestEnvironment.ConfigureSettings();
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        _port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        _port = TestEnvironment.FreePort();
     }
 
     private StandInServer StartServer(string minClientVersion = "0.0", string serverVersion = "1.0.0")

@@ -1,5 +1,3 @@
-using System.Net;
-using System.Net.Sockets;
 using LiveryLink.Core;
 using LiveryLink.Core.Updater;
 using LiveryLink.ReleaseServer;
@@ -21,10 +19,7 @@ public sealed class UpdateServiceTests : IDisposable
 
     public UpdateServiceTests()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        var port = TestEnvironment.FreePort();
         _server = new StandInReleaseServer(port, _releases);
         _server.Start();
         Environment.SetEnvironmentVariable("LIVERYLINK_GITHUB_URL", $"http://127.0.0.1:{port}/");

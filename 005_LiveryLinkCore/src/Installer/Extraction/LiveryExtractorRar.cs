@@ -57,7 +57,8 @@ public class LiveryExtractorRar(
                 ? RarArchive.Open(filename)
                 : RarArchive.Open(stream);
 
-            // Each livery gets its own copy of the manifest, carrying the livery count.
+            // Each livery gets its own copy of the manifest, carrying the livery count, so size and
+            // parts stay per livery.
             var descriptionFiles = archive.Entries
                 .Where(e => e.Key != null && e.Key.IsDescriptionFile())
                 .ToList();
@@ -117,8 +118,6 @@ public class LiveryExtractorRar(
 
                 if (livery == null) continue;
 
-                // Each livery holds its own copy of the manifest, so size and parts stay per livery.
-                livery.Manifest ??= manifest with { };
                 await using var ms = new MemoryStream();
 
                 await using (var s = file.OpenEntryStream()) await s.CopyToAsync(ms);

@@ -51,8 +51,9 @@ public class LiveryExtractorZip : LiveryExtractorBase, ILiveryExtractor, IDispos
                 
 
             // Each description file found in the archive defines one livery with its own copy of
-            // the manifest; the file count becomes the manifest's livery count, carried on each
-            // copy, before nested archives add more.
+            // the manifest, so per-livery size and parts don't write into the shared one; the file
+            // count becomes the manifest's livery count, carried on each copy, before nested
+            // archives add more.
             var descriptionFiles = archive.Entries.Where(e => e.FullName.IsDescriptionFile()).ToList();
             manifest.LiveryCount = descriptionFiles.Count;
             var liveries = descriptionFiles.Select(e => new Livery(e.FullName, Delimiter, filename, manifest with { })).ToList();
@@ -100,9 +101,6 @@ public class LiveryExtractorZip : LiveryExtractorBase, ILiveryExtractor, IDispos
                     if (livery is not null)
                     {
                         _trace.ExtractStarted(livery, filename);
-                        // Each livery holds its own copy of the manifest from the listing above,
-                        // so per-livery size and parts don't write into the shared one.
-                        livery.Manifest ??= manifest with {};
 
                         await using var fileContentMemory = new MemoryStream();
                         await using (var fileStream = file.Open())
