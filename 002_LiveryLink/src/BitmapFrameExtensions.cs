@@ -25,9 +25,8 @@ public static class BitmapFrameExtensions {
 
             using var stream = new MemoryStream();
             encoder.Save(stream);
-            // The pixels are always PNG-encoded; 32 bits per pixel is taken as having alpha and
-            // gets the ".png" extension, anything else ".jpg".
-            return new(type, stream.ToArray(), bitmapFrame.Format.BitsPerPixel == 32 ? ".png" : ".jpg");
+            // The pixels are always PNG-encoded, so the extension is ".png".
+            return new(type, stream.ToArray(), ".png");
         } catch {
             return null;
         }

@@ -161,7 +161,7 @@ public partial class MainWindowViewModel : ObservableObject
                             ?? throw new InvalidOperationException("Process Path could not be determined! This should never happen.");
 
         // check the executing path and make sure it's not within the DCS "Saved Games" folder, as this can cause Weird Issues™
-        if (executingPath.Equals(Settings.Instance.DcsSavedGamesFolder, StringComparison.OrdinalIgnoreCase) || 
+        if ((executingPath + Path.DirectorySeparatorChar).StartsWith(Settings.Instance.DcsSavedGamesFolder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || 
             executingPath.Equals(Settings.Instance.DcsLiveriesFolder, StringComparison.OrdinalIgnoreCase))
         {
             MessageBox.Show($"It looks like you are running Livery Link from inside your \"Saved Games\" folder." +
@@ -345,11 +345,11 @@ public partial class MainWindowViewModel : ObservableObject
             this.CanUserInstall = false;
             this.DownloadAndInstallCommand.NotifyCanExecuteChanged();
             await _liveryInstallService.InstallFromFile(file);
-            this.DownloadAndInstallCommand.NotifyCanExecuteChanged();
         }
         finally
         {
             this.CanUserInstall = true;
+            this.DownloadAndInstallCommand.NotifyCanExecuteChanged();
         }
     }
 

@@ -79,9 +79,8 @@ public class StartupOrchestrator
             else
             {
                 Log.Information("Exiting to be able to extract");
-                // Not awaited: the extraction runs while shutdown proceeds and its errors are not
-                // observed here.
-                _ = _updateService.ExtractLatestAppAsync(
+                // Awaited, so the updater and UpdatePath are in place before shutdown starts it.
+                await _updateService.ExtractLatestAppAsync(
                     Path.Combine(
                         Default.Folder.UpdatesDownload,
                         $"{Default.File.InstallerPrefix}.zip"));

@@ -45,12 +45,22 @@ public class DcsListener
                 while ((message = await reader.ReadLineAsync(connectionCancellationTokenSource.Token)) != null)
                 {
                     Log.Verbose(message);
-                    ProcessMessage(message);
+                    // A line that fails is logged and skipped, so the connection and the lines
+                    // after it are kept.
+                    try
+                    {
+                        ProcessMessage(message);
+                    }
+                    catch (Exception e)
+                    {
+                        Log.Error(e, "Failed to process a message from DCS: {Message}", message);
+                    }
                 }
             }
             catch (Exception)
             { 
                 await pipeServer.DisposeAsync();
+                if (cancellationTokenSource.IsCancellationRequested) break;
                 pipeServer = new NamedPipeServerStream(_pipeName, PipeDirection.In, 2);
             }
         }
@@ -58,7 +68,7 @@ public class DcsListener
 
     private void ProcessMessage(string message)
     {
-        var jsonDocument = JsonDocument.Parse(message);
+        using var jsonDocument = JsonDocument.Parse(message);
         // Messages without messageType are ignored.
         if (!jsonDocument.RootElement.TryGetProperty("messageType", out var messageTypeProperty)) return;
  

@@ -117,6 +117,7 @@ public sealed class LinkClient : NetCoreServer.TcpClient, ILinkClient
             _trace?.Disconnected();
             Event.Server.Disconnected("Disconnected from server. Tried to reconnect, but failed.");
             Log.Warning("Disconnected from server. Retry count: {RetryCount}", RetryCount);
+            Event.Dcs.OnProcessExited -= Dcs_OnProcessExit;
             Dispose();
         }
     }
@@ -157,15 +158,14 @@ public sealed class LinkClient : NetCoreServer.TcpClient, ILinkClient
             var jsonIdex = json.Substring(0, json.IndexOf('\n') + 1);
             MessageBuffer.Remove(0, jsonIdex.Length);
             var message = JsonSerializer.Deserialize<NetworkMessage>(jsonIdex, JsonConfig.Default);
-            // A line that parses to null leaves json unchanged; the buffer has already shrunk, but
-            // the loop keeps reading the old copy.
+            // A line that parses to null is skipped; the buffer has already shrunk.
             if (message is not null)
             {
                 yield return message;
-
-                // Check if there's another message in the buffer
-                json = MessageBuffer.ToString();
             }
+
+            // Check if there's another message in the buffer
+            json = MessageBuffer.ToString();
         }
     }
 
@@ -198,6 +198,7 @@ public sealed class LinkClient : NetCoreServer.TcpClient, ILinkClient
         {
             Thread.Sleep(100);
         }
+        Event.Dcs.OnProcessExited -= Dcs_OnProcessExit;
         Dispose();
     }
 

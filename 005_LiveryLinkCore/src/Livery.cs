@@ -22,9 +22,9 @@ public sealed class Livery
             Folder = string.Join('_', manifest.Name.Split(_invalidChars));
         }
 
-        // This runs after the manifest-name branch, so a single-segment path always replaces
-        // Folder and Manifest.Name with the file name minus its extension.
-        if (parts.Length == 1)
+        // A single-segment path without a manifest name takes the file name minus its extension
+        // as Folder and Manifest.Name.
+        if (parts.Length == 1 && string.IsNullOrWhiteSpace(manifest.Name))
         {
             Folder = Path.GetFileNameWithoutExtension(filename);
             Manifest.Name = Folder;

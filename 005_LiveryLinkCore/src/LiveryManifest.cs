@@ -147,8 +147,8 @@ public record LiveryManifest
         {
             json = File.ReadAllText(filename);
 
-            var root = JsonDocument.Parse(json).RootElement;
-            detectedSource = DiscoverSource(root);
+            using var document = JsonDocument.Parse(json);
+            detectedSource = DiscoverSource(document.RootElement);
 
             // The detected source decides which concrete manifest type is built, so sources that
             // are not matched fall back to the base record.
@@ -214,9 +214,7 @@ public record LiveryManifest
         if (Path is null) return;
         if (includeImages)
         {
-            // Save is not awaited, so the thumbnail write can still be running when the manifest
-            // is written.
-            Thumbnail?.Save(Path);
+            if (Thumbnail is not null) await Thumbnail.Save(Path);
         }
 
         // The runtime type is serialized, so subclass fields are written too.

@@ -27,10 +27,9 @@ public class ModuleDefinition
                 || m.AltUnits.Any(u => u.Equals(name, StringComparison.OrdinalIgnoreCase)));
 
         // The order of preference is: primary unit (Units[0]), then any unit, then an alternate
-        // unit. A module with an empty Units array that matches by an alt unit makes Units[0]
-        // throw.
+        // unit. A module with an empty Units array can still match by an alt unit.
         return
-            allMatches.FirstOrDefault(m => m.Units[0].Equals(name, StringComparison.OrdinalIgnoreCase))
+            allMatches.FirstOrDefault(m => m.Units.Length > 0 && m.Units[0].Equals(name, StringComparison.OrdinalIgnoreCase))
          ?? allMatches.FirstOrDefault(m => m.Units.Any(u => u.Equals(name, StringComparison.OrdinalIgnoreCase)))
          ?? allMatches.FirstOrDefault(m => m.AltUnits.Any(u => u.Equals(name, StringComparison.OrdinalIgnoreCase)));
     }

@@ -14,6 +14,9 @@ public static class SentryConfig
             {
                 var isAnonymous = Settings.Instance.DeveloperDiagnostics == LiveryLink.Common.SendTelemetry.Anonymous;
                 s.SetTag("anonymous", isAnonymous.ToString());
+                // Anonymous diagnostics send the anonymised callsign; otherwise the real one is
+                // preferred and the anonymised one is the fallback.
+                var username = isAnonymous ? DcsConfig.Pilot.CallsignAnonymised : DcsConfig.Pilot.Callsign ?? DcsConfig.Pilot.CallsignAnonymised;
                 // A scope with no user yet gets a new user object. Otherwise the existing one is
                 // updated in place, so its other fields are kept.
                 if (s.User.Username == null)
@@ -21,14 +24,13 @@ public static class SentryConfig
                     s.User = new()
                     {
                         Id = DcsConfig.Pilot.Guid?.ToString(),
-                        Username = DcsConfig.Pilot.Callsign ?? DcsConfig.Pilot.CallsignAnonymised
+                        Username = username
                     };
                 }
                 else
                 {
                     s.User.Id = DcsConfig.Pilot.Guid?.ToString();
-                    // The real callsign is preferred and the anonymised one is the fallback.
-                    s.User.Username = DcsConfig.Pilot.Callsign ?? DcsConfig.Pilot.CallsignAnonymised;
+                    s.User.Username = username;
                 }
             }
         });

@@ -1,5 +1,7 @@
+using LiveryLink.Common;
 using LiveryLink.Core;
 using LiveryLink.Core.UserData;
+using Sentry;
 using Xunit;
 
 namespace LiveryLink.Tests;
@@ -23,8 +25,27 @@ public class CallsignTests
         Write("MissionEditor\\logbook.lua", "logbook = {\n\t[\"name\"] = \"New callsign\",\n\t[\"name\"] = \"Log Pilot\",\n}\n");
         Assert.Equal("Log Pilot", DcsCallsignProvider.GetPilotCallsign());
 
-        Write("Config\\nicknames.lua", "nicknames = {\n\tPlayerName = \"Nick Pilot\",\n}\n");
+        Write("Config\\nicknames.lua", "nicknames = {\n\tUCID = \"0123abcd\",\n\tPlayerName = \"Nick Pilot\",\n}\n");
         Assert.Equal("Nick Pilot", DcsCallsignProvider.GetPilotCallsign());
+    }
+
+    [Fact]
+    public void Telemetry_user_is_the_anonymised_callsign_unless_diagnostics_may_name_the_pilot()
+    {
+        TestEnvironment.ConfigureSettings(s => s.DeveloperDiagnostics = SendTelemetry.Anonymous);
+        Write("Config\\nicknames.lua", "PlayerName = \"Nick Pilot\"\n");
+        var pilot = DcsConfig.GetPilotDetails()!;
+        using var sentry = SentrySdk.Init(o => o.Dsn = "http://key@localhost:9/1");
+        string? username = null;
+
+        SentryConfig.ConfigureScope();
+        SentrySdk.ConfigureScope(s => username = s.User.Username);
+        Assert.Equal(pilot.CallsignAnonymised, username);
+
+        Settings.Instance.DeveloperDiagnostics = SendTelemetry.All;
+        SentryConfig.ConfigureScope();
+        SentrySdk.ConfigureScope(s => username = s.User.Username);
+        Assert.Equal("Nick Pilot", username);
     }
 
     [Fact]

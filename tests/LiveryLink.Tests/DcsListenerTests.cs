@@ -37,10 +37,10 @@ public sealed class DcsListenerTests : IDisposable
     private const string Connect = """{"messageType":"connect","ipAddress":"127.0.0.1","port":10308,"playerName":"Alice"}""";
 
     [Fact]
-    public async Task Connect_line_reaches_the_connect_event()
+    public async Task Connect_line_reaches_the_connect_event_after_a_line_that_is_not_json()
     {
         TestEnvironment.ConfigureSettings();
-        await Write(Connect);
+        await Write("net.get_server_host()", Connect);
 
         var message = await _connect.Task.WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal(("127.0.0.1", 10308, "Alice"), (message.IPAddress.ToString(), message.Port, message.PlayerName));

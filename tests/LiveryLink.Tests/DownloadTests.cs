@@ -66,6 +66,14 @@ public class DownloadTests
         Assert.True(ed.IsManualInstall);
         Assert.Equal(".zip", Path.GetExtension(file));
         Assert.Equal(archive, File.ReadAllBytes(file));
+
+        // The earlier download is still open elsewhere, so the archive is saved beside it.
+        using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            var (_, second) = await DownloadFromPage(PageUrl);
+            Assert.Equal(Path.Combine(_downloads, "viper(1).zip"), second);
+            Assert.Equal(archive, File.ReadAllBytes(second));
+        }
     }
 
     [Theory]

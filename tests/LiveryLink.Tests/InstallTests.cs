@@ -90,18 +90,23 @@ public class InstallTests
     [Fact]
     public async Task Nested_archive_is_installed_unless_nested_extraction_is_off()
     {
-        var outer = WriteArchive("pack.zip", Zip(("pack/viper.zip", ViperZip())));
-        AssertInstalled(await InstallFromFile(outer), "My Livery", "viper_main.dds");
+        var folder = "F-16C_50/My Livery/";
+        var viper = Zip((folder + "description.lua", Encoding.UTF8.GetBytes(Description)), (folder + "viper_main.dds", new byte[2 * 1024 * 1024]));
+        var outer = WriteArchive("pack.zip", Zip(("pack/viper.zip", viper)));
+        var liveries = await InstallFromFile(outer);
+        AssertInstalled(liveries, "My Livery", "viper_main.dds");
+        Assert.Equal(2u, LiveryManifest.ReadFromFile(Path.Combine(liveries, "F-16C_50", "My Livery", "manifest.json"), out _)!.SizeOnDisk);
 
         var error = await Assert.ThrowsAsync<InvalidLiveryException>(() => InstallFromFile(outer, s => s.ExtractNestedArchives = false));
         Assert.Contains("Nested archives", error.Message);
     }
 
     [Fact]
-    public async Task Archive_without_description_is_refused()
+    public async Task Archive_without_description_or_unreadable_is_refused()
     {
         var archive = WriteArchive("textures.zip", Zip(("F-16C_50/My Livery/viper_main.dds", [1])));
         await Assert.ThrowsAsync<InvalidLiveryException>(() => InstallFromFile(archive));
+        await Assert.ThrowsAsync<InvalidLiveryException>(() => InstallFromFile(WriteArchive("broken.rar", [1, 2, 3, 4])));
     }
 
     [Fact]

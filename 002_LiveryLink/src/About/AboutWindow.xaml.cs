@@ -19,8 +19,8 @@ namespace LiveryLink.About
 
         private void Hyperlink_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
-            // Ampersands are escaped so the shell does not split the URL at them.
-            var psi = new ProcessStartInfo(e.Uri.ToString().Replace("&", "^&"))
+            // The shell opens the URL as it is; no command interpreter reads it.
+            var psi = new ProcessStartInfo(e.Uri.ToString())
             {
                 UseShellExecute = true
             };

@@ -26,21 +26,24 @@ namespace LiveryLink.Behaviours
         {
             if (d is FrameworkElement element)
             {
-                // A new handler is added on every change of the property, and none is ever
-                // removed, so setting it twice runs the command twice.
-                element.MouseLeftButtonDown += (sender, args) =>
+                // The handler is removed before it is added, so however often the property
+                // changes, one double-click runs the command once.
+                element.MouseLeftButtonDown -= Element_MouseLeftButtonDown;
+                element.MouseLeftButtonDown += Element_MouseLeftButtonDown;
+            }
+        }
+
+        private static void Element_MouseLeftButtonDown(object sender, MouseButtonEventArgs args)
+        {
+            // Only the second click of a double-click runs the command.
+            if (args.ClickCount == 2)
+            {
+                var command = GetCommand((DependencyObject)sender);
+                // The command is always called with a null parameter.
+                if (command != null && command.CanExecute(null))
                 {
-                    // Only the second click of a double-click runs the command.
-                    if (args.ClickCount == 2)
-                    {
-                        var command = GetCommand(element);
-                        // The command is always called with a null parameter.
-                        if (command != null && command.CanExecute(null))
-                        {
-                            command.Execute(null);
-                        }
-                    }
-                };
+                    command.Execute(null);
+                }
             }
         }
     }

@@ -294,88 +294,87 @@ namespace LiveryLink.Browser
             {
                 if (manifest is { HasDescriptionFile: true })
                 {
-                    bool shouldSave = false;
-
-                    // Missing thumbnail, set based on unit name
-                    if (manifest.AppVersion < thumbnailAppVersion)
-                    {
-                        await _thumbnailDownloader.GetThumbnail(manifest);
-                        manifest.Unit = filename.GetUnitFromPath();
-                        shouldSave = true;
-                    }
-
-                    // Older manifests stored the download URL where the version now goes. A hash
-                    // of that URL becomes the version. Eagle Dynamics entries also drop the URL,
-                    // while Google Drive entries keep it.
-                    if (manifest.AppVersion <= manifestSourceAppVersion && string.IsNullOrEmpty(manifest.Version))
-                    {
-                        if (manifest.Source == LiverySource.UserFiles && !string.IsNullOrEmpty(manifest.DownloadUrl))
-                        {
-                            manifest.Version = _stringHasher.Hash(manifest.DownloadUrl);
-                            manifest.DownloadUrl = null;
-                        }
-                        else if (manifest.Source == LiverySource.GoogleDrive &&
-                                 !string.IsNullOrEmpty(manifest.DownloadUrl))
-                        {
-                            manifest.Version = _stringHasher.Hash(manifest.DownloadUrl);
-                        }
-                        else
-                        {
-                            manifest.Version = null;
-                        }
-
-                        shouldSave = true;
-                    }
-
-                    // No field changes here. Saving again writes the record in the derived-type
-                    // format, so it is read back as the matching manifest subtype.
-                    if (manifest.AppVersion <= liveryManifestDerivedTypesAppVersion)
-                    {
-                        shouldSave = true;
-                    }
-
-                    // Description tags are rewritten once for records at or below this version.
-                    // The following save stamps the current app version, so this step does not
-                    // repeat on later loads.
-                    if (manifest.AppVersion <= taggingFixAppVersion)
-                    {
-                        string descriptionFilePath = Path.Combine(manifest.Path!, "description.lua");
-                        if (File.Exists(descriptionFilePath))
-                        {
-                            string description = File.ReadAllText(descriptionFilePath);
-                            description =
-                                _descriptionFileModifier.AddOrRemoveBulletPrefix(description, manifest,
-                                    Settings.Instance
-                                        .TagInstalledLiveries);
-                            File.WriteAllText(descriptionFilePath, description);
-                        }
-
-                        shouldSave = true;
-                    }
-
-                    // Calculate size on disk if not set (0)
-                    if (manifest.SizeOnDisk == 0)
-                    {
-                        IEnumerable<string> files = Directory.EnumerateFiles(Path.GetDirectoryName(filename)!);
-                        // The sum is cast to uint before the division, so a folder of 4 GiB or
-                        // more wraps before being converted to MiB. Example: 3,145,728 bytes
-                        // becomes 3 (MiB), and anything under 1 MiB rounds down to 0, so that
-                        // folder is measured again on every load.
-                        manifest.SizeOnDisk = (uint)files.Sum(f => new FileInfo(f).Length) / 1048576;
-                        shouldSave = true;
-                    }
-
-                    if (shouldSave)
-                    {
-                        // One save per manifest after all upgrade steps, and only when at least
-                        // one of them changed something.
-                        await manifest.Save(_version, true, true);
-                    }
-
                     // A single bad manifest is reported to Sentry and skipped, so it cannot abort
-                    // loading the rest of the folder.
+                    // loading the rest of the folder; this covers its upgrade steps and save too.
                     try
                     {
+                        bool shouldSave = false;
+
+                        // Missing thumbnail, set based on unit name
+                        if (manifest.AppVersion < thumbnailAppVersion)
+                        {
+                            await _thumbnailDownloader.GetThumbnail(manifest);
+                            manifest.Unit = filename.GetUnitFromPath();
+                            shouldSave = true;
+                        }
+
+                        // Older manifests stored the download URL where the version now goes. A hash
+                        // of that URL becomes the version. Eagle Dynamics entries also drop the URL,
+                        // while Google Drive entries keep it.
+                        if (manifest.AppVersion <= manifestSourceAppVersion && string.IsNullOrEmpty(manifest.Version))
+                        {
+                            if (manifest.Source == LiverySource.UserFiles && !string.IsNullOrEmpty(manifest.DownloadUrl))
+                            {
+                                manifest.Version = _stringHasher.Hash(manifest.DownloadUrl);
+                                manifest.DownloadUrl = null;
+                            }
+                            else if (manifest.Source == LiverySource.GoogleDrive &&
+                                     !string.IsNullOrEmpty(manifest.DownloadUrl))
+                            {
+                                manifest.Version = _stringHasher.Hash(manifest.DownloadUrl);
+                            }
+                            else
+                            {
+                                manifest.Version = null;
+                            }
+
+                            shouldSave = true;
+                        }
+
+                        // No field changes here. Saving again writes the record in the derived-type
+                        // format, so it is read back as the matching manifest subtype.
+                        if (manifest.AppVersion <= liveryManifestDerivedTypesAppVersion)
+                        {
+                            shouldSave = true;
+                        }
+
+                        // Description tags are rewritten once for records at or below this version.
+                        // The following save stamps the current app version, so this step does not
+                        // repeat on later loads.
+                        if (manifest.AppVersion <= taggingFixAppVersion)
+                        {
+                            string descriptionFilePath = Path.Combine(manifest.Path!, "description.lua");
+                            if (File.Exists(descriptionFilePath))
+                            {
+                                string description = File.ReadAllText(descriptionFilePath);
+                                description =
+                                    _descriptionFileModifier.AddOrRemoveBulletPrefix(description, manifest,
+                                        Settings.Instance
+                                            .TagInstalledLiveries);
+                                File.WriteAllText(descriptionFilePath, description);
+                            }
+
+                            shouldSave = true;
+                        }
+
+                        // Calculate size on disk if not set (0)
+                        if (manifest.SizeOnDisk == 0)
+                        {
+                            IEnumerable<string> files = Directory.EnumerateFiles(Path.GetDirectoryName(filename)!);
+                            // The byte sum is converted to MiB before the cast. Example: 3,145,728
+                            // bytes becomes 3 (MiB), and anything under 1 MiB rounds down to 0, so
+                            // that folder is measured again on every load.
+                            manifest.SizeOnDisk = (uint)(files.Sum(f => new FileInfo(f).Length) / 1048576);
+                            shouldSave = true;
+                        }
+
+                        if (shouldSave)
+                        {
+                            // One save per manifest after all upgrade steps, and only when at least
+                            // one of them changed something.
+                            await manifest.Save(_version, true, true);
+                        }
+
                         // Modules come from _modules, which outlives Clear(), so reloading reuses
                         // the same ModuleViewModel for a unit instead of creating duplicates.
                         ModuleViewModel module = _modules.FirstOrDefault(m =>

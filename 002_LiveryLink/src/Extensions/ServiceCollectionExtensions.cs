@@ -93,11 +93,15 @@ namespace LiveryLink.Extensions
         }
 
         /// <summary>
-        /// A single shared handler instance; every named and typed HttpClient below reuses it as
-        /// its primary handler, so they share one connection pool and this connect logic.
+        /// A single shared handler instance; every HttpClient from the factory, the default client
+        /// included, reuses it as its primary handler, so they share one connection pool and this
+        /// connect logic. Their handlers never expire, since the factory would dispose the shared
+        /// handler with an expired one.
         /// </summary>
         public static IServiceCollection AddDefaultSocketsHttpHandler(this IServiceCollection services) =>
-            services.AddSingleton(new SocketsHttpHandler
+            services.ConfigureHttpClientDefaults(b => b.ConfigurePrimaryHttpMessageHandler(sp => sp.GetRequiredService<SocketsHttpHandler>())
+                    .SetHandlerLifetime(Timeout.InfiniteTimeSpan))
+                .AddSingleton(new SocketsHttpHandler
             {
                 ConnectCallback = async (context, cancellationToken) =>
                 {
@@ -144,8 +148,8 @@ namespace LiveryLink.Extensions
             services.AddSingleton<StringHasher>();
             services.AddSingleton<LiveryDownloaderProvider>();
             // Downloaders are keyed by manifest type, so a downloader is picked by the runtime
-            // type of the manifest; the typed-client registrations below give them their
-            // HttpClient.
+            // type of the manifest. A keyed downloader gets the default HttpClient, which shares
+            // the handler set up in AddDefaultSocketsHttpHandler.
             services.AddKeyedTransient<ILiveryDownloader, GoogleDriveLiveryDownloader>(typeof(GoogleDriveLiveryManifest));
             services.AddHttpClient<ILiveryDownloader, GoogleDriveLiveryDownloader>()
                 .ConfigurePrimaryHttpMessageHandler(sp => sp.GetRequiredService<SocketsHttpHandler>());

@@ -60,9 +60,19 @@ public class LiveryImporter(
                 if (File.Exists(manifestFile))
                 {
                     var contents = File.ReadAllText(manifestFile);
-                    // A DCSLM file that parses to null is skipped and is not treated as a manual
-                    // install.
-                    if(JsonSerializer.Deserialize<DcsLmManifest>(contents, JsonConfig.HumanReadable) is {} parsed)
+                    DcsLmManifest? dcsLmManifest = null;
+                    try
+                    {
+                        dcsLmManifest = JsonSerializer.Deserialize<DcsLmManifest>(contents, JsonConfig.HumanReadable);
+                    }
+                    catch (JsonException e)
+                    {
+                        logger.Warning(e, "Could not read {ManifestFile}", manifestFile);
+                    }
+
+                    // A DCSLM file that parses to null or cannot be read is skipped and is not
+                    // treated as a manual install.
+                    if(dcsLmManifest is {} parsed)
                     {
                         var manifest = parsed.ToManifest();
                         manifest.Path = liveryDirectory;

@@ -33,9 +33,9 @@ public sealed class DcsFolderDetector
     {
         path = default;
 
-        // The key is opened without disposal. The first subkey that has a "Path" value wins, and
-        // subkeys come in registry enumeration order, not by version.
-        var key = Registry.CurrentUser.OpenSubKey(@"Software\Eagle Dynamics\");
+        // The first subkey that has a "Path" value wins, and subkeys come in registry enumeration
+        // order, not by version.
+        using var key = Registry.CurrentUser.OpenSubKey(@"Software\Eagle Dynamics\");
 
         if (key is null)
         {
@@ -46,7 +46,7 @@ public sealed class DcsFolderDetector
 
         foreach (var subKeyName in subKeyNames)
         {
-            var subKey = key.OpenSubKey(subKeyName);
+            using var subKey = key.OpenSubKey(subKeyName);
 
             object? subKeyValue = subKey?.GetValue("Path");
 

@@ -37,8 +37,8 @@ public sealed class LinkClientProvider
 
     public async Task ConnectAsync(IPAddress ipAddress, int port, string playerName)
     {
-        // An existing live client is stopped first, so at most one connection is intended to be
-        // active. The property is reassigned even if the wait is interrupted.
+        // An existing client is stopped first, so at most one connection is active. The property
+        // is reassigned even if the wait is interrupted.
         if (Client?.IsConnected == true)
         {
             Client.DisconnectAndStop();
@@ -46,6 +46,11 @@ public sealed class LinkClientProvider
             // Let WebSocket close completely before we try to start a new one.
             //
             await Task.Delay(1000);
+        }
+        else
+        {
+            // A client still connecting or waiting to reconnect is stopped too.
+            Client?.DisconnectAndStop();
         }
 
         try

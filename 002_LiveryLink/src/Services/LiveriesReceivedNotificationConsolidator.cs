@@ -27,26 +27,31 @@ public class LiveriesReceivedNotificationConsolidator
         // While the setting is off, receipts are neither buffered nor notified.
         if (!Settings.Instance.NotifyOnLiveryReceipt) return;
 
-        manifestsBuffer.Add(manifest);
+        // The buffer and timer are shared with the timer callback on a thread-pool thread.
+        lock (manifestsBuffer)
+        {
+            manifestsBuffer.Add(manifest);
 
-        timer?.Dispose();
-        // A one-shot timer: due after 5000 ms, with an infinite period so it never repeats.
-        timer = new(ShowNotification, default, 5000, Timeout.Infinite);
+            timer?.Dispose();
+            // A one-shot timer: due after 5000 ms, with an infinite period so it never repeats.
+            timer = new(ShowNotification, default, 5000, Timeout.Infinite);
+        }
     }
 
     private void ShowNotification(object? state)
     {
         // The setting is checked again when the timer fires, because it may have been turned off
         // during the wait. The buffer is then discarded either way.
-        if (Settings.Instance.NotifyOnLiveryReceipt)
+        lock (manifestsBuffer)
         {
-            // A copy is passed because the buffer is cleared right after the call. The callback
-            // runs on a thread-pool thread while the list may also be touched by the receive
-            // handler.
-            _notificationService.NotifyLiveryReceived([..manifestsBuffer]);
-        }
+            if (Settings.Instance.NotifyOnLiveryReceipt)
+            {
+                // A copy is passed because the buffer is cleared right after the call.
+                _notificationService.NotifyLiveryReceived([..manifestsBuffer]);
+            }
 
-        manifestsBuffer.Clear();
-        timer?.Dispose();
+            manifestsBuffer.Clear();
+            timer?.Dispose();
+        }
     }
 }

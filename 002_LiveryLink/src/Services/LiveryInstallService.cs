@@ -139,7 +139,7 @@ public class LiveryInstallService : ILiveryInstallService
     public PeriodicTimer Timer { get; } = new(TimeSpan.FromSeconds(15));
     public bool IsBusy { get; private set; }
 
-    private readonly Queue<(LiveryShare livery, string[] liveryNames)> _queue = [];
+    private readonly ConcurrentQueue<(LiveryShare livery, string[] liveryNames)> _queue = new();
 
     public void Enqueue(IEnumerable<LiveryShare> shares)
     {
@@ -190,7 +190,7 @@ public class LiveryInstallService : ILiveryInstallService
         {
             if (queuedCount > 0)
             {
-                _logger.Debug("Queued {Count} liveries for installation", shares.Count());
+                _logger.Debug("Queued {Count} liveries for installation", queuedCount);
             }
 
             foreach (IGrouping<string, LiveryShare> skippedStreamGroup in streamGrouped)
@@ -230,7 +230,7 @@ public class LiveryInstallService : ILiveryInstallService
 
         if (queuedCount > 0)
         {
-            _logger.Debug("Queued {Count} liveries for installation", shares.Count());
+            _logger.Debug("Queued {Count} liveries for installation", queuedCount);
         }
     }
 
@@ -393,7 +393,8 @@ public class LiveryInstallService : ILiveryInstallService
 
                 try
                 {
-                    (LiveryShare livery, string[] liveryNames) = _queue.Peek();
+                    _queue.TryPeek(out var next);
+                    (LiveryShare livery, string[] liveryNames) = next;
 
                     if (liveryNames is null)
                     {
@@ -410,7 +411,7 @@ public class LiveryInstallService : ILiveryInstallService
                 }
                 finally
                 {
-                    _queue.Dequeue();
+                    _queue.TryDequeue(out _);
                     IsBusy = false;
                 }
             }

@@ -271,7 +271,7 @@ public class NotificationService
             _notificationManager.Show(
                 content,
                 expirationTime: TimeSpan.FromSeconds(10),
-                onClick: () => Process.Start(new ProcessStartInfo(e.updateUri.ToString().Replace("&", "^&")){ UseShellExecute = true })
+                onClick: () => Process.Start(new ProcessStartInfo(e.updateUri.ToString()){ UseShellExecute = true })
             );
         });
     }

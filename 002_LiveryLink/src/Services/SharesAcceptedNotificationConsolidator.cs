@@ -28,24 +28,30 @@ public class SharesAcceptedNotificationConsolidator
         if (!Settings.Instance.NotifyOnLiveryAccepted)
             return;
 
-        recipientsBuffer.Add(recipient);
+        lock (recipientsBuffer)
+        {
+            recipientsBuffer.Add(recipient);
 
-        // Disposing the old timer before creating a new one means only the last acceptance
-        // schedules the notice.
-        timer?.Dispose();
-        timer = new Timer(ShowNotification, null, (int)TimeSpan.FromSeconds(5).TotalMilliseconds, Timeout.Infinite);
+            // Disposing the old timer before creating a new one means only the last acceptance
+            // schedules the notice.
+            timer?.Dispose();
+            timer = new Timer(ShowNotification, null, (int)TimeSpan.FromSeconds(5).TotalMilliseconds, Timeout.Infinite);
+        }
     }
 
     /// <summary>
-    /// This runs on a thread-pool thread. The buffer is a plain List with no lock, shared with the
-    /// event handler.
+    /// This runs on a thread-pool thread. The buffer and timer are shared with the event handler,
+    /// so both take the buffer's lock.
     /// </summary>
     private void ShowNotification(object? state)
     {
-        if (Settings.Instance.NotifyOnLiveryAccepted)
-            _notificationService.NotifyLiveryShareAccepted(recipientsBuffer);
+        lock (recipientsBuffer)
+        {
+            if (Settings.Instance.NotifyOnLiveryAccepted)
+                _notificationService.NotifyLiveryShareAccepted(recipientsBuffer);
 
-        recipientsBuffer.Clear();
-        timer?.Dispose();
+            recipientsBuffer.Clear();
+            timer?.Dispose();
+        }
     }
 }

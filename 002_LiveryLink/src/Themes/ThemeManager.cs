@@ -71,7 +71,8 @@ public static class ThemeManager
         Application.Current.Resources.MergedDictionaries.Clear();
         Application.Current.Resources.MergedDictionaries.Add(colorConfigDict);
 
-        foreach (var window in _windows)
+        // A copy is walked, because a window without a handle is removed from the list.
+        foreach (var window in _windows.ToList())
         {
             ApplyThemeToTitleBar(window, themeName);
         }
@@ -84,8 +85,6 @@ public static class ThemeManager
         // A window whose native handle is gone is dropped from the list here.
         if (handle is null)
         {
-            // Removing an item from the list that ApplyTheme is iterating makes the enumerator
-            // throw on its next step.
             _windows.Remove(window);
             return;
         }

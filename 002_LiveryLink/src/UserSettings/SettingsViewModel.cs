@@ -300,7 +300,8 @@ public partial class SettingsViewModel : ObservableObject
             // 3,145,728 bytes.
             var multiplier = Math.Pow(1024, DownloadUnitSelectedIndex);
             double? limit = (double?)DownloadSpeedLimit * multiplier;
-            Settings.Instance.DownloadSpeedLimit = (int)limit.Value;
+            // A limit beyond int range is kept at int.MaxValue rather than wrapping.
+            Settings.Instance.DownloadSpeedLimit = (int)Math.Min(limit.Value, int.MaxValue);
         }
         else
         {

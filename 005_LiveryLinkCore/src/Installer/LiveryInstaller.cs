@@ -104,7 +104,7 @@ public class LiveryInstaller : ILiveryInstaller
                     // Each file path is checked too, so an entry like "../x" cannot escape the
                     // install folder.
                     await File.WriteAllBytesAsync(GetPathWithin(installPath, file.Key), content);
-                    TriggerProgressChanged(i++, fileCount, progress);
+                    TriggerProgressChanged(++i, fileCount, progress);
                 }
 
                 await thisManifest.Save(_appVersion, includeImages: true);

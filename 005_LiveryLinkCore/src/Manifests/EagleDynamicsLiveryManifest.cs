@@ -56,7 +56,7 @@ public sealed record EagleDynamicsLiveryManifest : LiveryManifest, IEquatable<Ea
 
         if (includeImages)
         {
-            Thumbnail?.Save(Path, false);
+            if (Thumbnail is not null) await Thumbnail.Save(Path, false);
         }
 
         var json = JsonSerializer.Serialize(this, typeof(EagleDynamicsLiveryManifest), JsonConfig.HumanReadable);

@@ -98,7 +98,7 @@ public sealed partial record GoogleDriveLiveryManifest : LiveryManifest
 
         if (includeImages)
         {
-            Thumbnail?.Save(Path);
+            if (Thumbnail is not null) await Thumbnail.Save(Path);
         }
 
         // The concrete type is passed so FileId is serialized rather than only the base manifest

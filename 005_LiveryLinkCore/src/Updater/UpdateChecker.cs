@@ -73,12 +73,17 @@ public sealed class UpdateChecker : IUpdateChecker
         else
         {
             Log.Debug("Downloading v{Version} to: {Path}", version, fullPath);
-            var request = await _httpClient.GetAsync(asset.BrowserDownloadUrl);
+            using var request = await _httpClient.GetAsync(asset.BrowserDownloadUrl);
             request.EnsureSuccessStatusCode();
             Log.Debug("Response from Github: {StatusCode}", request.StatusCode);
-            await using var fileStream = File.Create(fullPath);
-            await using var httpStream = await request.Content.ReadAsStreamAsync();
-            await httpStream.CopyToAsync(fileStream);
+            // Written under another name and renamed once complete, so a download that was cut off
+            // is not found as an existing one.
+            await using (var fileStream = File.Create(fullPath + ".part"))
+            {
+                await using var httpStream = await request.Content.ReadAsStreamAsync();
+                await httpStream.CopyToAsync(fileStream);
+            }
+            File.Move(fullPath + ".part", fullPath);
             Log.Information("v{Version} has been downloaded", version);
         }
 

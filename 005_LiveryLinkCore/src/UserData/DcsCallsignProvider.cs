@@ -137,10 +137,10 @@ public partial class DcsCallsignProvider
     }
 
     /// <summary>
-    /// Matches the property name and the value on the line, e.g. 'PlayerName = "foo"', expects to find an equals and
+    /// Matches the PlayerName property and the value on the line, e.g. 'PlayerName = "foo"', expects to find an equals and
     /// quoted value. Value is extracted into a group
     /// </summary>
-    [GeneratedRegex("\\s*=\\s*\"([^\"]+)\"", RegexOptions.IgnoreCase)]
+    [GeneratedRegex("PlayerName\\s*=\\s*\"([^\"]+)\"", RegexOptions.IgnoreCase)]
     private static partial Regex NicknameRegex();
 
     /// <summary>

@@ -24,6 +24,7 @@ public partial class App : Application
 {
     public IConfiguration Configuration { get; private set; }
     private const string mutexName = "B2A686A9-9E54-4589-8649-D43113F6FE90";
+    private static Mutex? _mutex;
     private readonly Version _appVersion;
     private readonly string? _env;
     private readonly ServiceProvider _serviceProvider;
@@ -79,12 +80,12 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// The mutex is never released or disposed, so the name stays held until the process exits; a
-    /// second updater sees createdNew false and shuts down at once.
+    /// The mutex is kept in a static field and never released or disposed, so the name stays held
+    /// until the process exits; a second updater sees createdNew false and shuts down at once.
     /// </summary>
     protected override async void OnStartup(StartupEventArgs e)
     {
-        _ = new Mutex(true, mutexName, out var createdNew);
+        _mutex = new Mutex(true, mutexName, out var createdNew);
 
         if (!createdNew)
         {

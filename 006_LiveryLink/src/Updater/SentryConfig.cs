@@ -8,8 +8,8 @@ public static class SentryConfig
 {
     public static void ConfigureScope()
     {
-        // Unlike App.AddSentry, this ignores the anonymous flag for the username: it sends the
-        // real callsign when one exists and uses the anonymised one only as a fallback.
+        // Like App.AddSentry, anonymous diagnostics send the anonymised callsign; otherwise the
+        // real callsign is sent, with the anonymised one as a fallback.
         SentrySdk.ConfigureScope(s =>
         {
             if (DcsConfig.Pilot != null)
@@ -17,6 +17,7 @@ public static class SentryConfig
                 var anonymous = Settings.Instance.DeveloperDiagnostics == SendTelemetry.Anonymous;
                 s.SetTag("anonymous", anonymous.ToString());
                 var id = DcsConfig.Pilot.Guid?.ToString();
+                var username = anonymous ? DcsConfig.Pilot.CallsignAnonymised : DcsConfig.Pilot.Callsign ?? DcsConfig.Pilot.CallsignAnonymised;
 
                 // A fresh SentryUser is created only when no username is set yet; otherwise the
                 // existing user is updated in place.
@@ -25,13 +26,13 @@ public static class SentryConfig
                     s.User = new SentryUser
                     {
                         Id = id,
-                        Username = DcsConfig.Pilot.Callsign ?? DcsConfig.Pilot.CallsignAnonymised
+                        Username = username
                     };
                 }
                 else
                 {
                     s.User.Id = id;
-                    s.User.Username = DcsConfig.Pilot.Callsign ?? DcsConfig.Pilot.CallsignAnonymised;
+                    s.User.Username = username;
                 }
             }
         });

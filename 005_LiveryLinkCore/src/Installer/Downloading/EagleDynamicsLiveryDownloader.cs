@@ -52,7 +52,7 @@ public class EagleDynamicsLiveryDownloader : LiveryDownloaderBase<EagleDynamicsL
             long? totalDownloadSize = response.Content.Headers.ContentLength;
             _trace.DownloadStarted(manifest.DownloadUrl, throttleLimitBps); 
             
-            await ProcessContentStream(manifest, fullPath, totalDownloadSize, contentStream, throttleLimitBps, progress);
+            fullPath = await ProcessContentStream(manifest, fullPath, totalDownloadSize, contentStream, throttleLimitBps, progress);
             _trace.DownloadEnded();
         }
         catch (HttpRequestException e) when (e.StatusCode == HttpStatusCode.NotFound)
@@ -66,7 +66,7 @@ public class EagleDynamicsLiveryDownloader : LiveryDownloaderBase<EagleDynamicsL
         return fullPath;
     }
 
-    private async Task ProcessContentStream(EagleDynamicsLiveryManifest manifest, string filePath, long? totalDownloadSize,
+    private async Task<string> ProcessContentStream(EagleDynamicsLiveryManifest manifest, string filePath, long? totalDownloadSize,
         Stream contentStream, int? throttleLimitBps, INotifierProgress? progress)
     {
         var totalBytesRead = 0L;
@@ -109,16 +109,18 @@ public class EagleDynamicsLiveryDownloader : LiveryDownloaderBase<EagleDynamicsL
                 }
             } while (isMoreToRead);
         }
-        catch (IOException)
+        catch (IOException) when (totalBytesRead == 0)
         {
             var fileNameWithoutExtension = Path.GetFileNameWithoutExtension(filePath);
             var ext = Path.GetExtension(filePath);
-            // The retry name keeps only the file name without its directory, so it resolves
-            // against the current directory; the stream continues from where it was, not from the
-            // start.
-            filePath = $"{fileNameWithoutExtension}(1){ext}";
-            await ProcessContentStream(manifest, filePath, totalDownloadSize, contentStream, throttleLimitBps, progress);
+            // Only a failure before anything was read is retried, e.g. a file that is open
+            // elsewhere, so the stream is still at its start; the retry name sits in the same
+            // folder and is the path handed back.
+            filePath = Path.Combine(Path.GetDirectoryName(filePath)!, $"{fileNameWithoutExtension}(1){ext}");
+            return await ProcessContentStream(manifest, filePath, totalDownloadSize, contentStream, throttleLimitBps, progress);
         }
+
+        return filePath;
     }
     
     private void TriggerProgressChanged(EagleDynamicsLiveryManifest manifest, long? totalDownloadSize, long totalBytesRead, INotifierProgress? progress)

@@ -172,8 +172,9 @@ public class LiveryExtractor7Zip : LiveryExtractorBase, ILiveryExtractor, IDispo
                 // The shared manifest takes the Module of the last livery in the list.
                 manifest.Module = lm.Module;
                 // The byte total is converted to whole megabytes by integer division, e.g.
-                // 3,500,000 bytes becomes 3.
-                lm.SizeOnDisk /= Megabytes;
+                // 3,500,000 bytes becomes 3. A nested read leaves it in bytes, since the top-level
+                // archive divides its nested liveries with its own.
+                if (stream == null) lm.SizeOnDisk /= Megabytes;
                 lm.LiveryCount = liveries.Count;
             }
 

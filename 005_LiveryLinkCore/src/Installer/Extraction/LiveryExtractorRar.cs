@@ -18,7 +18,7 @@ public class LiveryExtractorRar(
     private const char Delimiter = '\\';
     public ISettings<AppSettings> Settings { get; } = settings;
 
-    public Task<IEnumerable<Livery>> GetLiveriesFromArchive(string filename, LiveryManifest manifest,
+    public async Task<IEnumerable<Livery>> GetLiveriesFromArchive(string filename, LiveryManifest manifest,
         Stream? stream = null) {
         try {
             if (Progress != null) {
@@ -26,7 +26,7 @@ public class LiveryExtractorRar(
                 Progress.Message = "Extracting...";
             }
 
-            return GetLiveriesFromRarArchive(filename, manifest, stream);
+            return await GetLiveriesFromRarArchive(filename, manifest, stream);
         }
         catch (InvalidFormatException e) {
             // SharpCompress reports multi-part volumes through the message text, so the word is
@@ -150,8 +150,9 @@ public class LiveryExtractorRar(
 
             foreach (var n in liveries) {
                 // Sizes accumulate in bytes, then become whole megabytes by integer division, e.g.
-                // 5,767,168 bytes gives 5.
-                n.Manifest.SizeOnDisk /= (1024 * 1024);
+                // 5,767,168 bytes gives 5. A nested read leaves them in bytes, since the top-level
+                // archive divides its nested liveries with its own.
+                if (stream == null) n.Manifest.SizeOnDisk /= (1024 * 1024);
                 // The last livery in the list decides the module recorded on the shared manifest.
                 manifest.Module = n.Manifest.Module;
             }

@@ -155,8 +155,10 @@ public class LiveryExtractorZip : LiveryExtractorBase, ILiveryExtractor, IDispos
             
             foreach (var l in liveries)
             {
-                // Integer division by 1048576 truncates, so a livery under 1 MB reports 0.
-                l.Manifest.SizeOnDisk /= 1048576;
+                // Integer division by 1048576 truncates, so a livery under 1 MB reports 0. A nested
+                // read leaves sizes in bytes, since the top-level archive divides its nested
+                // liveries with its own.
+                if (stream is null) l.Manifest.SizeOnDisk /= 1048576;
                 // The outer manifest takes the module of the last livery in the list.
                 manifest.Module = l.Manifest.Module;
                 _trace.ExtractEnded(l);

@@ -113,7 +113,7 @@ public class GoogleDriveLiveryScraper : ILiveryScraper
             // A failed request or an unparseable body yields an empty version rather than an
             // error, so the hash below is then built from the file ID alone plus "-".
             var url = $"https://www.googleapis.com/drive/v3/files/{fileId}?fields=version&key=GOOGLE_API_KEY_PLACEHOLDER";
-            var response = await _httpClient.GetAsync(url);
+            using var response = await _httpClient.GetAsync(url);
             var result = await response.Content.ReadAsStringAsync();
             var version = JsonSerializer.Deserialize<GoogleDriveFileVersion>(result, JsonConfig.Default);
             return version == null ? string.Empty : version.Version;
