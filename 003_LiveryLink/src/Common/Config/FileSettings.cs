@@ -77,11 +77,11 @@ namespace LiveryLink.Common.Config {
 			&& Instance.ExpectedVersion > currentAppVersion;
 		}
 
+		public bool IsOldVersion(Version currentAppVersion) => Instance.Version < currentAppVersion;
+
 		/// <summary>
 		/// Stamps the given version, if any, before writing; with null the stored version is kept.
 		/// </summary>
-		public bool IsOldVersion(Version currentAppVersion) => Instance.Version < currentAppVersion;
-
 		public void Save(Version version = null) {
 
 			if (version is not null) {

@@ -28,10 +28,9 @@ public static class ProcessExtensions
 
         // Limited query access is enough to read the exit code.
         nint procHandle = OpenProcess(ProcessAccessFlags.PROCESS_QUERY_LIMITED_INFORMATION, false, process.Id);
-        uint exitCode;
-        GetExitCodeProcess(procHandle, out exitCode);
-        // 259 means the process is still running, so anything else is treated as ended.
-        if (exitCode == 259) // STILL_ACTIVE
+        GetExitCodeProcess(procHandle, out uint exitCode);
+        // STILL_ACTIVE means the process is still running, so anything else is treated as ended.
+        if (exitCode == (uint)ExitCode.STILL_ACTIVE)
         {
             // The handle is closed on both paths so none is leaked.
             CloseHandle(procHandle);
