@@ -11,12 +11,12 @@ public sealed class UpdateProgress : IDisposable, INotifierProgress
     /// The tuple fields are passed in the order value, message, title, and a trailing flag that is
     /// always false here.
     /// </summary>
-    private readonly NotifierProgress<(double? value, string? title, string? message, bool?)> _progress;
+    private readonly NotifierProgress<(double? value, string? message, string? title, bool?)> _progress;
     private double _value;
     private string _title = string.Empty;
     private string _message = string.Empty;
 
-    private UpdateProgress(NotifierProgress<(double? value, string? title, string? message, bool?)> notifierProgress)
+    private UpdateProgress(NotifierProgress<(double? value, string? message, string? title, bool?)> notifierProgress)
     {
         _progress = notifierProgress;
     }

@@ -23,7 +23,7 @@ namespace LiveryLink.Updater;
 public partial class App : Application
 {
     public IConfiguration Configuration { get; private set; }
-    private const string mutexName = "B2A686A9-9E54-4589-8649-D43113F6FE90";
+    private const string MutexName = "B2A686A9-9E54-4589-8649-D43113F6FE90";
     private static Mutex? _mutex;
     private readonly Version _appVersion;
     private readonly string? _env;
@@ -85,7 +85,7 @@ public partial class App : Application
     /// </summary>
     protected override async void OnStartup(StartupEventArgs e)
     {
-        _mutex = new Mutex(true, mutexName, out var createdNew);
+        _mutex = new Mutex(true, MutexName, out var createdNew);
 
         if (!createdNew)
         {
@@ -132,7 +132,7 @@ public partial class App : Application
 
         // Settings are read from embedded resources, not from files next to the executable; a
         // missing resource throws.
-        using var data = assembly.GetManifestResourceStream("LiveryLink.Updater.appsettings.json") ?? throw new InvalidConfigurationException("Could not load application settings!"); ;
+        using var data = assembly.GetManifestResourceStream("LiveryLink.Updater.appsettings.json") ?? throw new InvalidConfigurationException("Could not load application settings!");
         // The JSON sources may dispose their stream when loaded; this stream only rewinds on
         // dispose, so the data can be read again.
         var stream = new NeverClosingMemoryStream();
@@ -144,7 +144,7 @@ public partial class App : Application
         // one, so its keys override it, and that file must exist.
         if (_env != null)
         {
-            using var environment = assembly.GetManifestResourceStream($"LiveryLink.Updater.appsettings.{_env}.json") ?? throw new InvalidConfigurationException("Could not load application settings!"); ;
+            using var environment = assembly.GetManifestResourceStream($"LiveryLink.Updater.appsettings.{_env}.json") ?? throw new InvalidConfigurationException("Could not load application settings!");
             stream = new NeverClosingMemoryStream();
             environment.CopyTo(stream);
             stream.Position = 0;
@@ -212,7 +212,7 @@ public partial class App : Application
         {
             if (DcsConfig.Pilot != null)
             {
-                // "anonymous" is true only when DeveloperDiagnostics is Always, and then the
+                // "anonymous" is true only when DeveloperDiagnostics is Anonymous, and then the
                 // anonymised callsign is sent.
                 var anonymous = Settings.Instance.DeveloperDiagnostics == SendTelemetry.Anonymous;
                 s.SetTag("anonymous", anonymous.ToString());

@@ -75,17 +75,17 @@ public class UpdaterViewModel
             return;
         }
 
-        var llProcess = Process.GetProcessesByName("LiveryLink").FirstOrDefault();
+        var liveryLinkProcess = Process.GetProcessesByName("LiveryLink").FirstOrDefault();
         var dcsProcess = _dcsClient.GetProcess();
 
         // Both processes are awaited together, so the install starts only after the app and DCS
         // have both exited. If both are running, the progress shows only the DCS message.
         var exitTasks = new List<Task>();
 
-        if (llProcess?.HasExited == false)
+        if (liveryLinkProcess?.HasExited == false)
         {
             Serilog.Log.Information("Waiting for Livery Link to exit...");
-            exitTasks.Add(llProcess.WaitForExitAsync());
+            exitTasks.Add(liveryLinkProcess.WaitForExitAsync());
 
             if (progress != null)
             {
@@ -241,7 +241,7 @@ public class UpdaterViewModel
                 Icon = SvgIcon.Download,
                 Foreground = new SolidColorBrush(Colors.Black),
                 Background = new SolidColorBrush(Colors.SpringGreen),
-                Message = message ?? ""
+                Message = message
             };
             _notificationManager.Show(content, expirationTime: TimeSpan.FromSeconds(5));
         });
@@ -257,7 +257,7 @@ public class UpdaterViewModel
                 TrimType = NotificationTextTrimType.NoTrim,
                 Foreground = new SolidColorBrush(Colors.Black),
                 Background = new SolidColorBrush(Colors.LightGray),
-                Message = message ?? ""
+                Message = message
             };
             _notificationManager.Show(content, expirationTime: TimeSpan.FromSeconds(5));
         });
