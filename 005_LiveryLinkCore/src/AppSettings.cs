@@ -5,9 +5,9 @@ namespace LiveryLink.Core;
 
 public class AppSettings : IVersionedSettings
 {
-    public System.Version Version { get; set; } = new System.Version(0, 0, 1);
+    public Version Version { get; set; } = new Version(0, 0, 1);
 
-    public System.Version? ExpectedVersion { get; set; }
+    public Version? ExpectedVersion { get; set; }
 
     public string? DcsInstallFolder { get; set; }
     public string? DcsSavedGamesFolder { get; set; }
@@ -22,7 +22,7 @@ public class AppSettings : IVersionedSettings
     public bool AutoUpdate { get; set; } = true;
     public bool InstalledLiveriesToTop { get; set; } = true;
     public bool NotifyOnUpdate { get; set; } = true;
-    public Core.MultiModuleStrategy MultiModuleStrategy { get; set; } = Core.MultiModuleStrategy.Specified;
+    public MultiModuleStrategy MultiModuleStrategy { get; set; } = MultiModuleStrategy.Specified;
     public bool DisplayNotificationThumbnail { get; set; } = true;
     public string? Theme { get; set; } = "Light";
     public bool ShowReceivedLiveries { get; set; } = true;

@@ -68,8 +68,8 @@ public class DcsClient
         var processHandle = OpenProcess(ProcessAccessFlags.PROCESS_QUERY_LIMITED_INFORMATION, false, _process.Id);
 
         GetExitCodeProcess(processHandle, out var exitCode);
-        // 259 is STILL_ACTIVE, meaning the process has not exited yet.
-        if (exitCode == 259)
+        // STILL_ACTIVE means the process has not exited yet.
+        if (exitCode == (uint)ExitCode.STILL_ACTIVE)
         {
             // The handle is closed on both paths, otherwise one handle would leak per poll.
             CloseHandle(processHandle);

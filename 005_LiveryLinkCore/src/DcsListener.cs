@@ -11,34 +11,34 @@ namespace LiveryLink.Core;
 public class DcsListener
 {
     private readonly string _pipeName;
-    private NamedPipeServerStream pipeServer;
-    private readonly CancellationTokenSource cancellationTokenSource = new CancellationTokenSource();
+    private NamedPipeServerStream _pipeServer;
+    private readonly CancellationTokenSource _cancellationTokenSource = new CancellationTokenSource();
 
     public DcsListener(string pipeName)
     {
         _pipeName = pipeName;
         // Inbound only; at most 2 server instances may exist under this name at once.
-        pipeServer = new NamedPipeServerStream(_pipeName, PipeDirection.In, 2);
+        _pipeServer = new NamedPipeServerStream(_pipeName, PipeDirection.In, 2);
     }
 
     public async Task StartListeningAsync()
     {
-        while (!cancellationTokenSource.Token.IsCancellationRequested)
+        while (!_cancellationTokenSource.Token.IsCancellationRequested)
         {
             try
             {
                 // A stream cannot wait for a new connection after a client leaves, so a fresh
                 // server is created.
-                if (!pipeServer.IsConnected)
+                if (!_pipeServer.IsConnected)
                 {
-                    await pipeServer.DisposeAsync();
-                    pipeServer = new NamedPipeServerStream(_pipeName, PipeDirection.In, 2);
+                    await _pipeServer.DisposeAsync();
+                    _pipeServer = new NamedPipeServerStream(_pipeName, PipeDirection.In, 2);
                 }
 
-                await pipeServer.WaitForConnectionAsync(cancellationTokenSource.Token);
+                await _pipeServer.WaitForConnectionAsync(_cancellationTokenSource.Token);
 
-                using var connectionCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationTokenSource.Token);
-                using var reader = new StreamReader(pipeServer, Encoding.UTF8);
+                using var connectionCancellationTokenSource = CancellationTokenSource.CreateLinkedTokenSource(_cancellationTokenSource.Token);
+                using var reader = new StreamReader(_pipeServer, Encoding.UTF8);
                 string? message;
                 // Messages are newline-delimited JSON; a null read means the client closed the
                 // pipe.
@@ -59,9 +59,9 @@ public class DcsListener
             }
             catch (Exception)
             { 
-                await pipeServer.DisposeAsync();
-                if (cancellationTokenSource.IsCancellationRequested) break;
-                pipeServer = new NamedPipeServerStream(_pipeName, PipeDirection.In, 2);
+                await _pipeServer.DisposeAsync();
+                if (_cancellationTokenSource.IsCancellationRequested) break;
+                _pipeServer = new NamedPipeServerStream(_pipeName, PipeDirection.In, 2);
             }
         }
     }
@@ -73,8 +73,7 @@ public class DcsListener
         if (!jsonDocument.RootElement.TryGetProperty("messageType", out var messageTypeProperty)) return;
  
         MessageType messageType = MessageType.Unknown;
-        // Matched case-insensitively; an unparseable type stays Unknown and falls through the
-        // switch.
+        // Matched case-insensitively; an unparseable type falls through the switch.
         if (!Enum.TryParse(messageTypeProperty.GetString(), true, out messageType))
         {
             Log.Error("Failed to determine message type from DCS");
@@ -103,7 +102,7 @@ public class DcsListener
     public void StopListening()
     {
         // Disposing the pipe unblocks any pending wait or read.
-        cancellationTokenSource.Cancel();
-        pipeServer.Dispose();
+        _cancellationTokenSource.Cancel();
+        _pipeServer.Dispose();
     }
 }

@@ -74,9 +74,8 @@ public partial class DcsState
                     // Only the first matching line is used.
                     var match = ModVersionRegex().Match(line.Trim());
                     if (!match.Success) continue;
-                    // The group is read by index 1, which is the named group "version"; e.g.
-                    // version = "1.2.3" gives 1.2.3.
-                    dcsState.ModVersion = new Version(match.Groups[1].Value);
+                    // e.g. version = "1.2.3" gives 1.2.3.
+                    dcsState.ModVersion = new Version(match.Groups["version"].Value);
                     break;
                 }
             }
@@ -89,7 +88,7 @@ public partial class DcsState
                 {
                     var match = ScriptVersionRegex().Match(line);
                     if (!match.Success) continue;
-                    dcsState.ScriptVersion = new Version(match.Groups[1].Value);
+                    dcsState.ScriptVersion = new Version(match.Groups["version"].Value);
                     break;
                 }
             }

@@ -121,9 +121,7 @@ public static class Event
 
 		public static void RefreshLiveryTags(TagLiveries tagInstalledLiveries)
 		{
-			// The null-conditional call is only extra care here, since the event is seeded with an
-			// empty delegate just like the others.
-			OnRefreshLiveryTags?.Invoke(null, tagInstalledLiveries);
+			OnRefreshLiveryTags(null, tagInstalledLiveries);
 		}
 	}
 

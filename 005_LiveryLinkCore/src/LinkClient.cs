@@ -155,9 +155,9 @@ public sealed class LinkClient : NetCoreServer.TcpClient, ILinkClient
         // not retried.
         while (json.Length > 2 && json.Contains('\n'))
         {
-            var jsonIdex = json.Substring(0, json.IndexOf('\n') + 1);
-            MessageBuffer.Remove(0, jsonIdex.Length);
-            var message = JsonSerializer.Deserialize<NetworkMessage>(jsonIdex, JsonConfig.Default);
+            var line = json.Substring(0, json.IndexOf('\n') + 1);
+            MessageBuffer.Remove(0, line.Length);
+            var message = JsonSerializer.Deserialize<NetworkMessage>(line, JsonConfig.Default);
             // A line that parses to null is skipped; the buffer has already shrunk.
             if (message is not null)
             {

@@ -194,7 +194,7 @@ public record LiveryManifest
 
         if (root.TryGetProperty(nameof(EagleDynamicsLiveryManifest.Id), out _)) return LiverySource.UserFiles;
         if (root.TryGetProperty(nameof(GoogleDriveLiveryManifest.FileId), out _)) return LiverySource.GoogleDrive;
-        // An Author property that is present but empty marks the Swapper source; an Author that is
+        // An Author property that is present but empty marks the Other source; an Author that is
         // missing does not.
         if (root.TryGetProperty(nameof(Author), out var authorProperty) && string.IsNullOrEmpty(authorProperty.GetString())) return LiverySource.Other;
         return LiverySource.Unknown;

@@ -59,9 +59,8 @@ public class LiveryInstaller : ILiveryInstaller
                 // With no folders given, the module's first unit is the only target.
                 folderNames = [livery.Manifest.Module.Units[0]];
             }
-            int dupes = folderNames.Length;
             // Progress covers all copies: 3 files into 2 folders gives a total of 6.
-            int fileCount = livery.Files.Count * dupes;
+            int fileCount = livery.Files.Count * folderNames.Length;
             int i = 0;
 
             foreach (var folderName in folderNames)

@@ -12,7 +12,7 @@ public sealed record EagleDynamicsLiveryManifest : LiveryManifest, IEquatable<Ea
 {
     public required int Id { get; set; }
 
-    public override string IdString => Id.ToString() ?? "Unknown";
+    public override string IdString => Id.ToString();
 
     public override string Url => $"https://www.digitalcombatsimulator.com/en/files/{Id}/";
 

@@ -77,8 +77,7 @@ public class LiveryExtractorRar(
             var total = files.Count;
             var current = 0;
 
-            const char delimiter = Delimiter;
-            var root = delimiter.ToString();
+            var root = Delimiter.ToString();
 
             var nestedFiles = new List<(string FileName, Stream FileStream)>();
 
@@ -152,7 +151,7 @@ public class LiveryExtractorRar(
                 // Sizes accumulate in bytes, then become whole megabytes by integer division, e.g.
                 // 5,767,168 bytes gives 5. A nested read leaves them in bytes, since the top-level
                 // archive divides its nested liveries with its own.
-                if (stream == null) n.Manifest.SizeOnDisk /= (1024 * 1024);
+                if (stream == null) n.Manifest.SizeOnDisk /= Megabytes;
                 // The last livery in the list decides the module recorded on the shared manifest.
                 manifest.Module = n.Manifest.Module;
             }

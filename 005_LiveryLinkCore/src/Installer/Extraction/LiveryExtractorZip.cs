@@ -147,18 +147,15 @@ public class LiveryExtractorZip : LiveryExtractorBase, ILiveryExtractor, IDispos
 
             if (extractedArchives.Count > 0)
             {
-                // This is the same list instance, so nested results are appended to the returned
-                // liveries.
-                var nestedLiveries = liveries;
-                nestedLiveries.AddRange(await GetNestedLiveries(extractedArchives, manifest));
+                liveries.AddRange(await GetNestedLiveries(extractedArchives, manifest));
             }
             
             foreach (var l in liveries)
             {
-                // Integer division by 1048576 truncates, so a livery under 1 MB reports 0. A nested
-                // read leaves sizes in bytes, since the top-level archive divides its nested
+                // Integer division by a megabyte truncates, so a livery under 1 MB reports 0. A
+                // nested read leaves sizes in bytes, since the top-level archive divides its nested
                 // liveries with its own.
-                if (stream is null) l.Manifest.SizeOnDisk /= 1048576;
+                if (stream is null) l.Manifest.SizeOnDisk /= Megabytes;
                 // The outer manifest takes the module of the last livery in the list.
                 manifest.Module = l.Manifest.Module;
                 _trace.ExtractEnded(l);

@@ -183,7 +183,6 @@ public partial class EagleDynamicsLiveryScraper : ILiveryScraper, IDisposable
             // there's no way of getting the cover without the HTML, even when downloading...
             var html = await _client.GetStringAsync(manifest.Url);
             var doc = await _htmlParser.ParseDocumentAsync(html);
-            _ = doc.QuerySelector("a.download");
             var fileBody = doc.QuerySelector(".file-body");
             LiveryImage? cover = null;
             // This selector is narrower than the one used when scraping, so a page can yield a
