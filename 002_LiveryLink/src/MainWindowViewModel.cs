@@ -67,7 +67,7 @@ public partial class MainWindowViewModel : ObservableObject
         DcsFolderDetector dcsFolderDetector,
         IDcsExitHandler dcsExitHandler,
         ILiveryBrowser liveryBrowser,
-        LinkClientProvider connectionFactory,
+        LinkClientProvider linkClientProvider,
         IDcsModInstaller modInstaller,
         ILiveryInstallService liveryInstallService,
         IServiceProvider serviceProvider, 
@@ -84,7 +84,7 @@ public partial class MainWindowViewModel : ObservableObject
         _version = version;
         _settings = settings;
         _windowService = windowService;
-        _linkClientProvider = connectionFactory;
+        _linkClientProvider = linkClientProvider;
         _dcsFolderDetector = dcsFolderDetector;
         _dcsExitHandler = dcsExitHandler;
         _serviceProvider = serviceProvider;
@@ -353,7 +353,7 @@ public partial class MainWindowViewModel : ObservableObject
         }
     }
 
-    private bool CanDownloadAndInstall(string obj)
+    private bool CanDownloadAndInstall(string url)
     {
         // This checks the bound text box, while the following checks use the command parameter. An
         // empty text box therefore disables the command even if the parameter holds a URL.
@@ -365,7 +365,7 @@ public partial class MainWindowViewModel : ObservableObject
 
         // Only absolute URIs pass. A relative path or bare text such as "abc" disables the
         // command.
-        if (!Uri.TryCreate(obj, UriKind.Absolute, out var uri))
+        if (!Uri.TryCreate(url, UriKind.Absolute, out var uri))
             return false;
 
         // The host must match one of the service's allowed download hosts, compared

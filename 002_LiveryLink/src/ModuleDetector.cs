@@ -176,7 +176,7 @@ public partial class ModuleDetector : IModuleDetector
     private static ModuleDefinition GetModule(string entryContent)
     {
         string moduleName = null;
-        List<string> modules = [];
+        List<string> units = [];
 
         var displayNameMatch = DisplayNameRegex().Match(entryContent);
         if (displayNameMatch.Success)
@@ -189,10 +189,10 @@ public partial class ModuleDetector : IModuleDetector
         var typeMatches = TypeRegex().Matches(entryContent);
         foreach (Match typeMatch in typeMatches)
         {
-            modules.Add(typeMatch.Groups[1].Value);
+            units.Add(typeMatch.Groups[1].Value);
         }
 
-        if (moduleName == null || modules.Count == 0)
+        if (moduleName == null || units.Count == 0)
         {
             return null;
         }
@@ -200,7 +200,7 @@ public partial class ModuleDetector : IModuleDetector
         return new ModuleDefinition
         {
             Name = moduleName,
-            Units = modules.ToArray()
+            Units = units.ToArray()
         };
     }
 

@@ -115,7 +115,7 @@ public class StartupOrchestrator
         _ = DcsConfig.GetPilotDetails();
 
         // Ensure folders exist
-        Directory.CreateDirectory(Path.Combine(Default.Folder.LiveriesDownload));
+        Directory.CreateDirectory(Default.Folder.LiveriesDownload);
 
         // Update the registry
         UpdateRegistry();

@@ -18,7 +18,6 @@ using LiveryLink.Importer;
 using LiveryLink.Importer.Helpers;
 using LiveryLink.Network;
 using Sentry;
-using Match = System.Text.RegularExpressions.Match;
 
 namespace LiveryLink.Browser
 {
@@ -415,10 +414,8 @@ namespace LiveryLink.Browser
 
         private void UpdateFilter()
         {
-            Liveries.Filter = livery => livery is LiveryViewModel;
-
-            // This second assignment replaces the one just above. Items are hidden without a
-            // description file, and received liveries are shown only when ShowReceived is on.
+            // Items are hidden without a description file, and received liveries are shown only
+            // when ShowReceived is on.
             Liveries.Filter = item =>
             {
                 LiveryManifest manifest = ((LiveryViewModel)item).Manifest;
@@ -444,10 +441,10 @@ namespace LiveryLink.Browser
         {
             App.Dispatch(() =>
             {
-                List<LiveryViewModel> livery = AllLiveries
+                List<LiveryViewModel> liveries = AllLiveries
                     .Where(l => l.Module.Unit.Equals(e.Name, StringComparison.InvariantCultureIgnoreCase) ||
                                 (l.Manifest.Path?.Equals(e.FullPath, StringComparison.Ordinal) ?? false)).ToList();
-                foreach (LiveryViewModel l in livery)
+                foreach (LiveryViewModel l in liveries)
                 {
                     AllLiveries.Remove(l);
                 }

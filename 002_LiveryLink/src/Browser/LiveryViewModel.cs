@@ -232,11 +232,11 @@ namespace LiveryLink.Browser
                 return;
             }
 
-            // This holds only the extension, not a file name; the dialog filter can be bypassed by
-            // typing a name.
-            string file = Path.GetExtension(dialog.FileName);
+            // The extension is checked again because the dialog filter can be bypassed by typing a
+            // name.
+            string extension = Path.GetExtension(dialog.FileName);
 
-            if (!_validThumbnailExtensions.Contains(file, StringComparer.OrdinalIgnoreCase))
+            if (!_validThumbnailExtensions.Contains(extension, StringComparer.OrdinalIgnoreCase))
             {
                 Event.Notify.Error("Invalid file type. Please select a valid image to use as a thumbnail.");
                 return;

@@ -108,7 +108,6 @@ public class LiveryInstallService : ILiveryInstallService
                 Source = LiverySource.Local,
                 IsManualInstall = true
             };
-            _liveryExtractorProvider.Create(filename, progress);
             IEnumerable<Livery> liveries = await ExtractLiveries(manifest, filename, progress);
 
             foreach (Livery? livery in liveries)

@@ -244,7 +244,7 @@ public class NotificationService
                 TrimType = NotificationTextTrimType.NoTrim,
                 Foreground = new SolidColorBrush(Colors.Black),
                 Background = new SolidColorBrush(Colors.SpringGreen),
-                Message = message ?? ""
+                Message = message
             };
 
             _notificationManager.Show(

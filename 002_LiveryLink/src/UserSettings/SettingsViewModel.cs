@@ -127,8 +127,8 @@ public partial class SettingsViewModel : ObservableObject
         PromptToOverwriteThumbnails = Settings.Instance.PromptToOverwriteThumbnails;
         ExtractNestedArchives = Settings.Instance.ExtractNestedArchives;
         MultiModuleStrategy = Settings.Instance.MultiModuleStrategy;
-        // The selected index is the enum's numeric value, and line 223 casts it back. The list
-        // order in the view must match the enum order.
+        // The selected index is the enum's numeric value, and OnWindowClosing casts it back. The
+        // list order in the view must match the enum order.
         MultiModuleStrategySelectedIndex = (int)Settings.Instance.MultiModuleStrategy;
         LiveryPackStrategy = Settings.Instance.LiveryPackStrategy;
         LiveryPackStrategySelectedIndex = (int)Settings.Instance.LiveryPackStrategy;
@@ -299,9 +299,9 @@ public partial class SettingsViewModel : ObservableObject
             // Reverses the constructor's scaling. For example, 3 at index 2 gives 3 * 1024^2 =
             // 3,145,728 bytes.
             var multiplier = Math.Pow(1024, DownloadUnitSelectedIndex);
-            double? limit = (double?)DownloadSpeedLimit * multiplier;
+            double limit = DownloadSpeedLimit.Value * multiplier;
             // A limit beyond int range is kept at int.MaxValue rather than wrapping.
-            Settings.Instance.DownloadSpeedLimit = (int)Math.Min(limit.Value, int.MaxValue);
+            Settings.Instance.DownloadSpeedLimit = (int)Math.Min(limit, int.MaxValue);
         }
         else
         {
