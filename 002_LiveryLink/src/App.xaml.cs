@@ -190,7 +190,7 @@ public partial class App {
     /// </summary>
     private static void TerminateUpdater() {
         try {
-            var updater = Process.GetProcessesByName("LiveryLinkUpdater").FirstOrDefault();
+            var updater = Process.GetProcessesByName(Const.UpdaterProcess).FirstOrDefault();
             updater?.Kill();
         } catch { }
     }

@@ -106,9 +106,9 @@ public class ShutdownOrchestrator(
                 return;
             }
 
-            Log.Debug("Launching {Filename} -e {UpdatePath}", "LiveryLinkUpdater.exe", updateService.UpdatePath);
+            Log.Debug("Launching {Filename} -e {UpdatePath}", Const.UpdaterFilename, updateService.UpdatePath);
 
-            var process = new ProcessStartInfo("LiveryLinkUpdater.exe");
+            var process = new ProcessStartInfo(Const.UpdaterFilename);
             // ArgumentList quotes each argument itself, so an update path with spaces arrives as
             // one argument.
             process.ArgumentList.Add("-e");

@@ -90,7 +90,7 @@ public sealed class UpdateService : IUpdateService, IAsyncDisposable
     {
         UpdatePath = path;
         using var archive = ZipFile.OpenRead(UpdatePath);
-        var entry = archive.Entries.FirstOrDefault(e => e.FullName.EndsWith("LiveryLinkUpdater.exe", StringComparison.OrdinalIgnoreCase));
+        var entry = archive.Entries.FirstOrDefault(e => e.FullName.EndsWith(Const.UpdaterFilename, StringComparison.OrdinalIgnoreCase));
 
         if (entry == null)
         {
@@ -98,7 +98,7 @@ public sealed class UpdateService : IUpdateService, IAsyncDisposable
         }
         else
         {
-            var targetPath = Path.Combine(Path.GetDirectoryName(Environment.ProcessPath), "LiveryLinkUpdater.exe");
+            var targetPath = Path.Combine(Path.GetDirectoryName(Environment.ProcessPath), Const.UpdaterFilename);
             entry.ExtractToFile(targetPath, overwrite: true);
         }
     });
