@@ -6,7 +6,7 @@ using LiveryLink.Core;
 
 namespace LiveryLink.Browser
 {
-    [ValueConversion(typeof(string), typeof(BitmapImage))]
+    [ValueConversion(typeof(ModuleDefinition), typeof(BitmapImage))]
     public class AircraftImageConverter : IValueConverter
     {
         private readonly AircraftImageDetector _aircraftImageDetector;

@@ -1,7 +1,6 @@
 namespace LiveryLink.Browser
 {
     using System;
-    using System.Windows.Data;
     using System.Windows.Markup;
     using Microsoft.Extensions.DependencyInjection;
 
@@ -27,14 +26,7 @@ namespace LiveryLink.Browser
             }
 
             // Throws if the type is not registered.
-            object service = provider.GetRequiredService(_serviceType);
-
-            if (service is IValueConverter converter)
-            {
-                return converter;
-            }
-
-            return service;
+            return provider.GetRequiredService(_serviceType);
         }
     }
 }

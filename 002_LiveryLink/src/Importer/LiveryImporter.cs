@@ -107,8 +107,6 @@ public class LiveryImporter(
             }
         }
 
-        // count is never negative, so the "count > 0" branch below always runs when count is not
-        // 1.
         if (count == 0)
         {
             logger.Debug("No liveries were imported");
@@ -121,7 +119,7 @@ public class LiveryImporter(
             {
                 Notify.Success($"Livery Link has imported {count} livery!");
             }
-            else if (count > 0)
+            else
             {
                 Notify.Success($"Livery Link has imported {count} liveries!");
             }

@@ -18,13 +18,13 @@ public class DcsLmLiveryManifestDestructuringPolicy : IDestructuringPolicy
         ILogEventPropertyValueFactory propertyValueFactory,
         [NotNullWhen(true)] out LogEventPropertyValue? result)
     {
-        result = value is DcsLmManifest entryMessage 
+        result = value is DcsLmManifest dcsLmManifest 
             ? propertyValueFactory.CreatePropertyValue(new
             {
-                Id = entryMessage.Dcsuf.Id,
-                Download = entryMessage.Dcsuf.Download,
-                Title = entryMessage.Dcsuf.Title,
-                Author = entryMessage.Dcsuf.Author,
+                Id = dcsLmManifest.Dcsuf.Id,
+                Download = dcsLmManifest.Dcsuf.Download,
+                Title = dcsLmManifest.Dcsuf.Title,
+                Author = dcsLmManifest.Dcsuf.Author,
             }, destructureObjects: true) 
             : null;
         // Returning false for other types lets Serilog fall back to its default handling.

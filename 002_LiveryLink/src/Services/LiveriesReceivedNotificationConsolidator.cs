@@ -11,9 +11,9 @@ namespace LiveryLink.Services;
 public class LiveriesReceivedNotificationConsolidator
 {
     private readonly NotificationService _notificationService;
-    private Timer timer;
+    private Timer _timer;
 
-    private List<LiveryManifest> manifestsBuffer = [];
+    private List<LiveryManifest> _manifestsBuffer = [];
 
     public LiveriesReceivedNotificationConsolidator(NotificationService notificationService)
     {
@@ -28,13 +28,13 @@ public class LiveriesReceivedNotificationConsolidator
         if (!Settings.Instance.NotifyOnLiveryReceipt) return;
 
         // The buffer and timer are shared with the timer callback on a thread-pool thread.
-        lock (manifestsBuffer)
+        lock (_manifestsBuffer)
         {
-            manifestsBuffer.Add(manifest);
+            _manifestsBuffer.Add(manifest);
 
-            timer?.Dispose();
+            _timer?.Dispose();
             // A one-shot timer: due after 5000 ms, with an infinite period so it never repeats.
-            timer = new(ShowNotification, default, 5000, Timeout.Infinite);
+            _timer = new(ShowNotification, default, 5000, Timeout.Infinite);
         }
     }
 
@@ -42,16 +42,16 @@ public class LiveriesReceivedNotificationConsolidator
     {
         // The setting is checked again when the timer fires, because it may have been turned off
         // during the wait. The buffer is then discarded either way.
-        lock (manifestsBuffer)
+        lock (_manifestsBuffer)
         {
             if (Settings.Instance.NotifyOnLiveryReceipt)
             {
                 // A copy is passed because the buffer is cleared right after the call.
-                _notificationService.NotifyLiveryReceived([..manifestsBuffer]);
+                _notificationService.NotifyLiveryReceived([.._manifestsBuffer]);
             }
 
-            manifestsBuffer.Clear();
-            timer?.Dispose();
+            _manifestsBuffer.Clear();
+            _timer?.Dispose();
         }
     }
 }

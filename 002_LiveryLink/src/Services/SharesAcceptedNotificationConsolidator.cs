@@ -11,8 +11,8 @@ public class SharesAcceptedNotificationConsolidator
 {
     private readonly NotificationService _notificationService;
 
-    private Timer? timer;
-    private List<string> recipientsBuffer = [];
+    private Timer? _timer;
+    private List<string> _recipientsBuffer = [];
 
     public SharesAcceptedNotificationConsolidator(NotificationService notificationService)
     {
@@ -28,14 +28,14 @@ public class SharesAcceptedNotificationConsolidator
         if (!Settings.Instance.NotifyOnLiveryAccepted)
             return;
 
-        lock (recipientsBuffer)
+        lock (_recipientsBuffer)
         {
-            recipientsBuffer.Add(recipient);
+            _recipientsBuffer.Add(recipient);
 
             // Disposing the old timer before creating a new one means only the last acceptance
             // schedules the notice.
-            timer?.Dispose();
-            timer = new Timer(ShowNotification, null, (int)TimeSpan.FromSeconds(5).TotalMilliseconds, Timeout.Infinite);
+            _timer?.Dispose();
+            _timer = new Timer(ShowNotification, null, (int)TimeSpan.FromSeconds(5).TotalMilliseconds, Timeout.Infinite);
         }
     }
 
@@ -45,13 +45,13 @@ public class SharesAcceptedNotificationConsolidator
     /// </summary>
     private void ShowNotification(object? state)
     {
-        lock (recipientsBuffer)
+        lock (_recipientsBuffer)
         {
             if (Settings.Instance.NotifyOnLiveryAccepted)
-                _notificationService.NotifyLiveryShareAccepted(recipientsBuffer);
+                _notificationService.NotifyLiveryShareAccepted(_recipientsBuffer);
 
-            recipientsBuffer.Clear();
-            timer?.Dispose();
+            _recipientsBuffer.Clear();
+            _timer?.Dispose();
         }
     }
 }

@@ -17,11 +17,11 @@ public partial class SettingsView : UserControl
     /// Matches any non-digit run; a match means the input must be rejected.
     /// </summary>
     [GeneratedRegex("[^0-9]+")]
-    private static partial Regex IsNumber();
+    private static partial Regex NonDigitRegex();
 
     private void DownloadSpeedLimitTextBox_NumberValidation(object sender, TextCompositionEventArgs e)
     {
-        Regex regex = IsNumber();
+        Regex regex = NonDigitRegex();
         // Marking the input handled blocks it, so only digits reach the box; pasted text is not
         // checked here.
         e.Handled = regex.IsMatch(e.Text);
