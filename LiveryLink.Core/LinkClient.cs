@@ -28,7 +28,7 @@ public sealed class LinkClient : NetCoreServer.TcpClient, ILinkClient
     public StringBuilder MessageBuffer { get; } = new StringBuilder();
     private readonly int _timeToWaitBeforeHandshakeMilliseconds = 250;
     /// <summary>
-    /// Despite the name this is multiplied by 1000, so the handshake deadline is 500 seconds.
+    /// Multiplied by 1000 for the wait, so the handshake deadline is 500 seconds.
     /// </summary>
     private readonly int _timeToWaitForHandshakeResponseSeconds = 500;
     private int _timeToWaitForReconnectSeconds = 15;
